@@ -112,6 +112,69 @@ public sealed class UpdateClient
     }
 
     /// <summary>
+    /// Downloads the offered package once at a time. An unfinished download is kept as a .part
+    /// file and resumed with a range request; a finished, verified package is reused.
+    /// </summary>
+    public async Task<string> DownloadAsync(UpdateOffer offer, IProgress<UpdateProgress> progress, CancellationToken token)
+    {
+        var manifest = offer.Manifest;
+        var url = _verifier.RequireUrl(manifest.Url, "/releases/");
+        await _downloadGate.WaitAsync(token).ConfigureAwait(false);
+        try
+        {
+            Directory.CreateDirectory(CacheDirectory);
+            SafePaths.NoLinks(CacheDirectory);
+            // The signed hash names the file, so a package of another release is never reused.
+            var path = Path.Combine(CacheDirectory, manifest.Sha256.ToLowerInvariant() + ".zip");
+            var partial = path + ".part";
+            if (File.Exists(path))
+            {
+                try { SafePaths.CheckFile(path, manifest.Size, manifest.Sha256); return path; }
+                catch (InvalidDataException) { File.Delete(path); }
+            }
+            long done = File.Exists(partial) ? new FileInfo(partial).Length : 0;
+            if (done > manifest.Size) { File.Delete(partial); done = 0; }
+            if (done < manifest.Size)
+            {
+                using var request = new HttpRequestMessage(HttpMethod.Get, url);
+                if (done > 0) request.Headers.Range = new RangeHeaderValue(done, null);
+                using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false);
+                response.EnsureSuccessStatusCode();
+                // A server that ignores the range answers with the whole file, which starts over.
+                if (response.StatusCode != HttpStatusCode.PartialContent) done = 0;
+                long start = done;
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                var tick = TimeSpan.Zero;
+                await using (var output = new FileStream(partial, done > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None))
+                {
+                    await using var input = await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
+                    var buffer = new byte[81920];
+                    int read;
+                    while ((read = await input.ReadAsync(buffer, token).ConfigureAwait(false)) > 0)
+                    {
+                        if (done + read > manifest.Size) throw new InvalidDataException("更新包超出签名清单大小。");
+                        await output.WriteAsync(buffer.AsMemory(0, read), token).ConfigureAwait(false);
+                        done += read;
+                        if (watch.Elapsed - tick > TimeSpan.FromMilliseconds(120))
+                        {
+                            progress.Report(new UpdateProgress("正在下载更新…", done, manifest.Size, (done - start) / Math.Max(watch.Elapsed.TotalSeconds, .001)));
+                            tick = watch.Elapsed;
+                        }
+                    }
+                    output.Flush(true);
+                }
+            }
+            progress.Report(new UpdateProgress("正在校验更新包…", done, manifest.Size, 0));
+            // A wrong size or hash discards the partial file, so the next attempt starts clean.
+            try { SafePaths.CheckFile(partial, manifest.Size, manifest.Sha256); }
+            catch (InvalidDataException) { File.Delete(partial); throw; }
+            File.Move(partial, path, true);
+            return path;
+        }
+        finally { _downloadGate.Release(); }
+    }
+
+    /// <summary>
     /// Writes to a temporary file, flushes it to disk, then moves it over the target, so readers
     /// never see a partial file.
     /// </summary>

@@ -28,6 +28,9 @@ public sealed record LauncherSettings
     public int WindowHeight { get; init; } = 720;
     public int DownloadConcurrency { get; init; } = 6;
     public string JvmArguments { get; init; } = "";
+    public bool IncludeIncompleteGameVersions { get; init; }
+    public bool AlwaysSendTelemetry { get; init; }
+    public bool PreferMirrorAlliance { get; init; }
 
     public void Validate()
     {

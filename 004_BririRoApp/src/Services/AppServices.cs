@@ -107,7 +107,7 @@ public sealed class AppServices : IDisposable
             // The lock file is opened with FileShare.None, so a second content operation on the
             // same game directory fails to open it until this resolve finishes and the stream is
             // disposed.
-            return (await game.ResolveJavaAsync(version, javaSettings, token, install, progress)).JavaPath;
+            return (await game.ResolveJavaAsync(version, javaSettings, token, install, progress)).Java;
         };
         // Redirects are turned off, so a redirect reaches the community service as a plain
         // response rather than being followed to another host.

@@ -1,6 +1,4 @@
 using System.Net.Http;
-using BririRo.Core.Contracts;
-using BririRo.Core.Pipeline;
 using BririRo.Update;
 
 namespace BririRo.App.Services;

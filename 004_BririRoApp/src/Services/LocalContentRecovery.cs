@@ -87,4 +87,41 @@ public sealed class LocalContentRecovery(MinecraftGameService game) {
         }
         catch { if(File.Exists(source) && !File.Exists(payload)) { SafePaths.NoLinks(record); if(File.Exists(record)) File.Delete(record); if(!Directory.EnumerateFileSystemEntries(directory).Any()) Directory.Delete(directory); } throw; }
     }
+
+    /// <summary>
+    /// Puts a removed file back under its original name. Never overwrites, and a mod is not
+    /// restored enabled while another enabled jar declares one of its mod ids. Returns false when the
+    /// file is back but the trash entry could not be cleared.
+    /// </summary>
+    public async Task<bool> RestoreAsync(LauncherSettings settings, string id, RemovedContentFile removed, CancellationToken token) {
+        token.ThrowIfCancellationRequested();
+        if(game.IsGameRunning) throw new InvalidOperationException("请先关闭 Minecraft。");
+        string run = Run(settings, id);
+        using var root = new FileStream(SafePaths.Under(settings.GameDirectory, ".bririro-content.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        using var scoped = string.Equals(run, Path.GetFullPath(settings.GameDirectory), StringComparison.OrdinalIgnoreCase) ? null : new FileStream(SafePaths.Under(run, ".bririro-content.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        if(!Guid.TryParseExact(removed.EntryId, "N", out _)) throw new System.IO.InvalidDataException("移出记录无效或不属于当前实例。");
+        string directory = SafePaths.Under(Trash(run), removed.EntryId);
+        SafePaths.NoLinks(directory);
+        if(!Directory.Exists(directory)) throw new System.IO.IOException("移出记录已不存在，请刷新列表。");
+        RemovedContentFile entry = Read(directory, id);
+        if(entry != removed) throw new System.IO.IOException("移出记录已变化，请刷新列表。");
+        string payload = SafePaths.Under(directory, "payload"), record = SafePaths.Under(directory, "entry.json");
+        string folder = SafePaths.Under(run, ModrinthService.Folder(entry.Kind)), target = SafePaths.Under(folder, entry.Filename);
+        // The payload stays open (sharing only read and delete) from its hash check until the move.
+        await using var input = new FileStream(payload, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 65536, true);
+        if(input.Length != entry.Length || !Convert.ToHexString(await SHA256.HashDataAsync(input, token)).Equals(entry.Sha256, StringComparison.OrdinalIgnoreCase)) throw new System.IO.InvalidDataException("移出目录中的文件已变化，未恢复。");
+        if(File.Exists(target) || Directory.Exists(target)) throw new System.IO.IOException("目标位置已有同名文件，不覆盖。");
+        if(entry.Kind == "mod" && !entry.Filename.EndsWith(".disabled", StringComparison.OrdinalIgnoreCase) && Directory.Exists(folder)) {
+            // 恢复为启用状态前拦截重复模组 ID。
+            var requested = ModrinthService.ReadModIds(payload);
+            foreach(string existing in Directory.EnumerateFiles(folder, "*.jar")) { SafePaths.NoLinks(existing); if(requested.Overlaps(ModrinthService.ReadModIds(existing))) throw new InvalidOperationException("已有相同模组 ID 的启用文件；请先检查版本冲突。"); }
+        }
+        token.ThrowIfCancellationRequested();
+        Directory.CreateDirectory(folder);
+        SafePaths.NoLinks(payload); SafePaths.NoLinks(target);
+        File.Move(payload, target, false);
+        await input.DisposeAsync();
+        try { File.Delete(record); Directory.Delete(directory); return true; }
+        catch(Exception ex) when(ex is IOException or UnauthorizedAccessException) { return false; }
+    }
 }

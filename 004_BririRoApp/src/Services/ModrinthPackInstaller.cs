@@ -3,7 +3,6 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Text.Json;
 using BririRo.Core;
-using BririRo.Core.Network;
 namespace BririRo.App.Services;
 public sealed record MrpackFile(string Path, string Url, long Size, string Sha512, bool Optional);
 /// <summary>

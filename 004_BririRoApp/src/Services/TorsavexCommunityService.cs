@@ -6,20 +6,14 @@ using BririRo.Update;
 
 namespace BririRo.App.Services;
 
-public sealed record CommunitySnapshot(bool? PublicServerReachable, int? PlayersOnline, int? PlayersMax, string Version,
-    string Announcement, string AnnouncementUpdatedAt, DateTimeOffset CheckedAt) {
-    public bool? Maintenance { get; init; }
-    public string MaintenanceMessage { get; init; } = "";
-}
-
 /// <summary>Read-model client for official torsavex status/info planes.</summary>
 public sealed class TorsavexCommunityService(HttpClient http, Func<CancellationToken, Task<JsonElement?>>? gameProbe = null) {
     public const string Address = "community.example";
-    public const string Website = "https://www.community.example";
+    public const string Website = "https://www.torsavex.example";
     private readonly SemaphoreSlim _gate = new(1, 1);
     private CommunitySnapshot? _cached;
 
-    public static string ResolvePage(string page) => Website + page switch {
+    public static string ResolvePage(string? page) => Website + page switch {
         "forum" => "/forum/", "vip" => "/forum/vip.html", "events" => "/forum/?cat=event", "announcements" => "/forum/?cat=announce",
         "homes" => "/forum/land.html#homes", "shop" => "/forum/shop.html", "tasks" => "/forum/tasks.html", "profile" => "/forum/appearance.html",
         "bedrock" => "/#join", _ => "/"

@@ -157,7 +157,7 @@ public partial class SettingsViewModel : PageViewModel
         StatusMessage = "正在扫描游戏运行时、PATH 与常见 Java 安装目录…";
         try
         {
-            var found = await JavaCatalog.ScanAsync(GameDirectory, JavaPath);
+            var found = await JavaCatalog.ScanAsync(GameDirectory, JavaPath, CancellationToken.None);
             JavaInstallations.Clear();
             foreach (var item in found) JavaInstallations.Add(item);
             // Keep the currently configured runtime selected if the scan found it. Otherwise pick

@@ -43,6 +43,7 @@ public partial class ShellViewModel : ObservableObject {
     public ObservableCollection<NavigationItem> NavigationItems { get; } = new() {
         new NavigationItem(PageId.Home, "首页", "\uE768"),
         new NavigationItem(PageId.Website, "TORSAVEX 官网", "\uE774"),
+        new NavigationItem(PageId.Community, "TORSAVEX 社区", "\uE716"),
         new NavigationItem(PageId.Download, "下载游戏", "\uE896"),
         new NavigationItem(PageId.Instances, "版本管理", "\uE8B7"),
         new NavigationItem(PageId.Accounts, "离线账户", "\uE77B"),

@@ -1,0 +1,31 @@
+using System.Net;
+using BririRo.App.Services;
+
+namespace BririRo.Tests;
+
+/// <summary>Desktop answers chosen by the test; every opened path or address is recorded.</summary>
+public sealed class TestDesktop : IDesktopService
+{
+    public string Directory { get; set; } = "";
+    public string Java { get; set; } = "";
+    public bool Accept { get; set; } = true;
+    public List<string> Opened { get; } = [];
+    public string ChooseDirectory(string current) => Directory;
+    public string ChooseJavaExecutable() => Java;
+    public void OpenDirectory(string path) => Opened.Add(path);
+    public void OpenWebsite(string url) => Opened.Add(url);
+    public bool Confirm(string title, string message, string acceptLabel = "确认") => Accept;
+}
+
+/// <summary>Answers every request from the test's own function; unknown requests get 404.</summary>
+public sealed class TestHandler(Func<HttpRequestMessage, HttpResponseMessage?> answer) : HttpMessageHandler
+{
+    public List<Uri> Requests { get; } = [];
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+    {
+        lock (Requests) Requests.Add(request.RequestUri!);
+        return Task.FromResult(answer(request) ?? new HttpResponseMessage(HttpStatusCode.NotFound));
+    }
+    public static HttpResponseMessage Bytes(byte[] body) => new(HttpStatusCode.OK) { Content = new ByteArrayContent(body) };
+    public static HttpResponseMessage Text(string body) => new(HttpStatusCode.OK) { Content = new StringContent(body) };
+}
