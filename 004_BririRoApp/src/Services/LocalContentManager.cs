@@ -66,9 +66,15 @@ public sealed class LocalContentManager
         if (!file.Enabled && file.Kind == "mod")
         {
             // 重新启用前拦截重复模组 ID。
-            var requested = ModrinthService.ReadModIds(path); foreach (var existing in Directory.EnumerateFiles(folder, "*.jar")) { SafePaths.NoLinks(existing); if (requested.Overlaps(ModrinthService.ReadModIds(existing))) throw new InvalidOperationException("已有相同模组 ID 的启用文件；请先检查版本冲突。"); }
+            RefuseDuplicateModIds(path, folder);
         }
         // Passing overwrite false still fails if the target appears after the check above.
         File.Move(path, target, false);
+    }
+
+    /// <summary>Throws when an enabled jar in the folder declares one of the given jar's mod ids.</summary>
+    internal static void RefuseDuplicateModIds(string jar, string folder)
+    {
+        var requested = ModrinthService.ReadModIds(jar); foreach (var existing in Directory.EnumerateFiles(folder, "*.jar")) { SafePaths.NoLinks(existing); if (requested.Overlaps(ModrinthService.ReadModIds(existing))) throw new InvalidOperationException("已有相同模组 ID 的启用文件；请先检查版本冲突。"); }
     }
 }

@@ -111,11 +111,8 @@ public sealed class LocalContentRecovery(MinecraftGameService game) {
         await using var input = new FileStream(payload, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 65536, true);
         if(input.Length != entry.Length || !Convert.ToHexString(await SHA256.HashDataAsync(input, token)).Equals(entry.Sha256, StringComparison.OrdinalIgnoreCase)) throw new System.IO.InvalidDataException("移出目录中的文件已变化，未恢复。");
         if(File.Exists(target) || Directory.Exists(target)) throw new System.IO.IOException("目标位置已有同名文件，不覆盖。");
-        if(entry.Kind == "mod" && !entry.Filename.EndsWith(".disabled", StringComparison.OrdinalIgnoreCase) && Directory.Exists(folder)) {
-            // 恢复为启用状态前拦截重复模组 ID。
-            var requested = ModrinthService.ReadModIds(payload);
-            foreach(string existing in Directory.EnumerateFiles(folder, "*.jar")) { SafePaths.NoLinks(existing); if(requested.Overlaps(ModrinthService.ReadModIds(existing))) throw new InvalidOperationException("已有相同模组 ID 的启用文件；请先检查版本冲突。"); }
-        }
+        // 恢复为启用状态前拦截重复模组 ID。
+        if(entry.Kind == "mod" && !entry.Filename.EndsWith(".disabled", StringComparison.OrdinalIgnoreCase) && Directory.Exists(folder)) LocalContentManager.RefuseDuplicateModIds(payload, folder);
         token.ThrowIfCancellationRequested();
         Directory.CreateDirectory(folder);
         SafePaths.NoLinks(payload); SafePaths.NoLinks(target);
