@@ -8,7 +8,7 @@ namespace BririRo.Core.Services;
 public static class ServerListPreset
 {
     private const string Name = "Harbor";
-    private const string Address = "play.harbor-community.example";
+    private const string Address = "community.example";
 
     /// <summary>
     /// An entry with the same address (with or without the default port) counts as present; every

@@ -380,7 +380,7 @@ public sealed partial class MinecraftGameService
             GameLauncherName = "BririRo",
             GameLauncherVersion = "1.19.0",
         };
-        if (joinCommunity) { option.ServerIp = "play.harbor-community.example"; option.ServerPort = 25565; }
+        if (joinCommunity) { option.ServerIp = TorsavexCommunityService.Address; option.ServerPort = 25565; }
         if (!string.IsNullOrWhiteSpace(settings.JvmArguments))
             option.ExtraJvmArguments = [MArgument.FromCommandLine(settings.JvmArguments)];
         // Cancel stops the Process we already started.

@@ -11,7 +11,7 @@ public partial class CommunityViewModel : PageViewModel
     private readonly IDesktopService _desktop;
     private readonly NavigationService? _navigation;
 
-    [ObservableProperty] private string serverStatus = "尚未查询 · torsavex.example";
+    [ObservableProperty] private string serverStatus = "尚未查询 · " + TorsavexCommunityService.Address;
     [ObservableProperty] private string serverVersion = "";
     [ObservableProperty] private string announcement = "点击刷新，查看官网公开公告。";
     [ObservableProperty] private string announcementDate = "";
@@ -34,8 +34,8 @@ public partial class CommunityViewModel : PageViewModel
     {
         // Clipboard.SetText throws COMException when another process holds the clipboard. The
         // address is then shown in the status text so it can still be copied by hand.
-        try { System.Windows.Clipboard.SetText("torsavex.example"); ActionStatus = "已复制 torsavex.example"; }
-        catch (COMException) { ActionStatus = "剪贴板正忙，地址：torsavex.example"; }
+        try { System.Windows.Clipboard.SetText(TorsavexCommunityService.Address); ActionStatus = "已复制 " + TorsavexCommunityService.Address; }
+        catch (COMException) { ActionStatus = "剪贴板正忙，地址：" + TorsavexCommunityService.Address; }
     }
 
     /// <summary>

@@ -144,8 +144,9 @@ public partial class HomeViewModel : PageViewModel
         try
         {
             // Progress<T> posts each report to the UI context it was created on, so LaunchStatus
-            // is set on the UI thread.
-            var progress = new Progress<string>(value => LaunchStatus = value);
+            // is set on the UI thread. A report still queued when the launch ended is dropped so it
+            // cannot overwrite the exit status.
+            var progress = new Progress<string>(value => { if (IsRunning) LaunchStatus = value; });
             var code = await _game.LaunchAsync(_session.SelectedVersionId!, _session.SelectedAccount!, _session.GetEffectiveSettings(_session.SelectedVersionId!, _settings.Snapshot()), progress, CancellationToken.None, JoinCommunityServer);
             // Exit code 0 counts as a normal exit; any other code points the player to the
             // launcher log.
@@ -172,7 +173,7 @@ public partial class HomeViewModel : PageViewModel
     /// The clipboard can be held by another process, which raises COMException; the address is then
     /// shown in the status instead.
     /// </summary>
-    [RelayCommand] private void CopyAddress() { try { System.Windows.Clipboard.SetText("server.example"); ServerStatus = "已复制 server.example"; } catch (System.Runtime.InteropServices.COMException) { ServerStatus = "剪贴板正忙，地址：server.example"; } }
+    [RelayCommand] private void CopyAddress() { try { System.Windows.Clipboard.SetText(TorsavexCommunityService.Address); ServerStatus = "已复制 " + TorsavexCommunityService.Address; } catch (System.Runtime.InteropServices.COMException) { ServerStatus = "剪贴板正忙，地址：" + TorsavexCommunityService.Address; } }
     [RelayCommand] private void OpenAccounts() => _navigation.Navigate(PageId.Accounts);
     [RelayCommand] private void OpenDownloads() => _navigation.Navigate(PageId.Download);
     [RelayCommand] private void OpenInstances() => _navigation.Navigate(PageId.Instances);

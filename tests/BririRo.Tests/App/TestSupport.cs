@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using BririRo.App.Services;
 
@@ -28,4 +29,37 @@ public sealed class TestHandler(Func<HttpRequestMessage, HttpResponseMessage?> a
     }
     public static HttpResponseMessage Bytes(byte[] body) => new(HttpStatusCode.OK) { Content = new ByteArrayContent(body) };
     public static HttpResponseMessage Text(string body) => new(HttpStatusCode.OK) { Content = new StringContent(body) };
+}
+
+/// <summary>
+/// Runs a view-model command as the UI thread does: one thread runs its continuations and progress
+/// reports in the order they were posted, so a report raised before a service returned cannot land
+/// after the command's final status.
+/// </summary>
+public static class UiThread
+{
+    public static Task Run(Func<Task> start)
+    {
+        // A null callback, queued when the command's task ends, stops the loop.
+        var queue = new BlockingCollection<(SendOrPostCallback?, object?)>();
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new OrderedContext(queue));
+        try
+        {
+            Task task = start();
+            task.ContinueWith(_ => queue.Add((null, null)), TaskScheduler.Default);
+            foreach (var (callback, state) in queue.GetConsumingEnumerable())
+            {
+                if (callback is null) break;
+                callback(state);
+            }
+            return task;
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(previous); }
+    }
+
+    private sealed class OrderedContext(BlockingCollection<(SendOrPostCallback?, object?)> queue) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback callback, object? state) => queue.Add((callback, state));
+    }
 }

@@ -52,7 +52,7 @@ public class ServerListPresetTests
         Assert.Equal("friends.example:25566", ((NbtString)first["ip"]!).Value);
         Assert.Equal(1, ((NbtByte)first["acceptTextures"]!).Value);
         Assert.Equal("localhost", ((NbtString)((NbtCompound)servers[1])["ip"]!).Value);
-        Assert.Equal("play.harbor-community.example", ((NbtString)((NbtCompound)servers[2])["ip"]!).Value);
+        Assert.Equal("community.example", ((NbtString)((NbtCompound)servers[2])["ip"]!).Value);
         Assert.Equal(0x0A, File.ReadAllBytes(path)[0]);
     }
 
@@ -61,7 +61,7 @@ public class ServerListPresetTests
     {
         using var temp = new CoreTempDirectory();
         string path = Path.Combine(temp.Path, "servers.dat");
-        byte[] original = ServersDat(("Harbor", "PLAY.harbor-community.example:25565"));
+        byte[] original = ServersDat(("Harbor", "COMMUNITY.example:25565"));
         File.WriteAllBytes(path, original);
         Assert.Equal(ServerPresetResult.AlreadyPresent, await ServerListPreset.EnsureAsync(temp.Path, CancellationToken.None));
         Assert.Equal(original, File.ReadAllBytes(path));

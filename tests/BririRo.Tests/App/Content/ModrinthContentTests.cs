@@ -63,7 +63,7 @@ public sealed class ModrinthContentTests
         var (world, browser) = await OpenAsync(ContentWorld.Sha512(FabricApi));
         using var _ = world;
         await ContentWorld.Until(() => browser.SelectedVersion is not null);
-        await browser.InstallCommand.ExecuteAsync(null);
+        await UiThread.Run(() => browser.InstallCommand.ExecuteAsync(null));
         Assert.Equal("安装完成，下次启动游戏时加载。", browser.Status);
         Assert.Equal(Sodium, File.ReadAllBytes(Path.Combine(world.Mods, "sodium.jar")));
         Assert.Equal(FabricApi, File.ReadAllBytes(Path.Combine(world.Mods, "fabric-api.jar")));
@@ -78,7 +78,7 @@ public sealed class ModrinthContentTests
         var (world, browser) = await OpenAsync(ContentWorld.Sha512(Sodium));
         using var _ = world;
         await ContentWorld.Until(() => browser.SelectedVersion is not null);
-        await browser.InstallCommand.ExecuteAsync(null);
+        await UiThread.Run(() => browser.InstallCommand.ExecuteAsync(null));
         Assert.StartsWith("安装未完成：文件完整性校验失败", browser.Status);
         Assert.False(Directory.Exists(world.Mods) && Directory.EnumerateFileSystemEntries(world.Mods).Any());
         Assert.False(File.Exists(Path.Combine(world.GameDirectory, ".bririro-content.json")));

@@ -37,7 +37,7 @@ public sealed class PackImportTests
         var import = new PackImportViewModel(new MrpackImportService(world.Http, world.Game), world.Settings, world.Session, world.Desktop, () => pack, () => true);
         await import.ChooseCommand.ExecuteAsync(null);
         Assert.True(import.CanImport, import.Status);
-        await import.ImportCommand.ExecuteAsync(null);
+        await UiThread.Run(() => import.ImportCommand.ExecuteAsync(null));
         Assert.StartsWith("已导入 Test Pack", import.Status);
         var id = world.Session.SelectedVersionId!;
         Assert.StartsWith("BririRo-Pack-", id);

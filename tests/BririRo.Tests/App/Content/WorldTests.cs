@@ -31,7 +31,7 @@ public sealed class WorldTests
         using var world = await ContentWorld.CreateAsync();
         var backup = Path.Combine(world.Root, "World1.zip");
         var (_, manager) = await OpenAsync(world, backup, () => null);
-        await manager.BackupCommand.ExecuteAsync(null);
+        await UiThread.Run(() => manager.BackupCommand.ExecuteAsync(null));
         Assert.StartsWith("备份完成", manager.Status);
         using var zip = ZipFile.OpenRead(backup);
         Assert.Equal(["level.dat", "region/r.0.0.mca"], zip.Entries.Select(x => x.FullName).Order());
@@ -51,7 +51,7 @@ public sealed class WorldTests
         chosen = good;
         await manager.ChooseDataPackCommand.ExecuteAsync(null);
         Assert.NotNull(manager.SelectedDataPack);
-        await manager.InstallDataPackCommand.ExecuteAsync(null);
+        await UiThread.Run(() => manager.InstallDataPackCommand.ExecuteAsync(null));
         Assert.StartsWith("数据包已添加", manager.Status);
         Assert.Equal(File.ReadAllBytes(good), File.ReadAllBytes(Path.Combine(save, "datapacks", "good.zip")));
         using var backup = ZipFile.OpenRead(Assert.Single(Directory.GetFiles(Path.Combine(world.Root, "auto"))));

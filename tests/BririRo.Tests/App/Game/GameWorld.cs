@@ -153,23 +153,6 @@ public sealed class GameWorld : IDisposable
         $"if [ \"$1\" = \"-version\" ]; then echo 'openjdk version \"{version}\" 2021-10-19' >&2; exit 0; fi\n" +
         (record is null ? "" : $"printf '%s\\n' \"$@\" > '{record}'\n") + $"exit {exit}\n";
 
-    /// <summary>
-    /// Starts a view-model command with progress reports run at once on the reporting thread, as
-    /// the UI thread would run them in order, so no late report overwrites the final status.
-    /// </summary>
-    public static Task Inline(Func<Task> start)
-    {
-        var previous = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new InlineContext());
-        try { return start(); }
-        finally { SynchronizationContext.SetSynchronizationContext(previous); }
-    }
-
-    private sealed class InlineContext : SynchronizationContext
-    {
-        public override void Post(SendOrPostCallback callback, object? state) => callback(state);
-    }
-
     public static string Sha1(byte[] data) => Convert.ToHexString(SHA1.HashData(data)).ToLowerInvariant();
     public static byte[] Json(JsonNode node) => Encoding.UTF8.GetBytes(node.ToJsonString());
     public static HttpResponseMessage Status(HttpStatusCode code) => new(code);

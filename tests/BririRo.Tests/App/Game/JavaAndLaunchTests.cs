@@ -56,7 +56,7 @@ public class JavaAndLaunchTests
         var home = new HomeViewModel(new NavigationService(), world.Session, world.SettingsPage, world.Game, world.Desktop, new TorsavexCommunityService(world.Http));
         Assert.True(home.CanLaunch);
 
-        await GameWorld.Inline(() => home.LaunchCommand.ExecuteAsync(null));
+        await UiThread.Run(() => home.LaunchCommand.ExecuteAsync(null));
         Assert.Equal("游戏退出，代码 3。请查看启动器日志。", home.LaunchStatus);
         Assert.False(home.IsRunning);
         Assert.False(world.Game.IsGameRunning);
@@ -67,7 +67,7 @@ public class JavaAndLaunchTests
         Assert.Contains("net.minecraft.client.main.Main", args);
         Assert.Contains("-Xmx4096M", args);
         // "Join the community server" is on by default.
-        Assert.Equal("play.harbor-community.example", args[Array.IndexOf(args, "--server") + 1]);
+        Assert.Equal(TorsavexCommunityService.Address, args[Array.IndexOf(args, "--server") + 1]);
     }
 
     [Fact]

@@ -126,7 +126,7 @@ public class LauncherJobTests
         await loader.LoadVersionsCommand.ExecuteAsync(null);
         Assert.Equal(GameWorld.Fabric, loader.SelectedVersion?.Name);
 
-        await GameWorld.Inline(() => loader.InstallCommand.ExecuteAsync(null));
+        await UiThread.Run(() => loader.InstallCommand.ExecuteAsync(null));
         string id = $"fabric-loader-{GameWorld.Fabric}-{GameWorld.Version}";
         Assert.Equal("安装完成并选中 " + id + "。可在模组分类安装兼容内容。", loader.Status);
         Assert.Equal(id, world.Session.SelectedVersionId);

@@ -21,7 +21,7 @@ public class VersionInstallTests
         download.SelectedVersion = Assert.Single(download.Versions);
         Assert.False(download.SelectedVersion.IsInstalled);
 
-        await download.InstallCommand.ExecuteAsync(null);
+        await UiThread.Run(() => download.InstallCommand.ExecuteAsync(null));
         Assert.Equal("1.20.1 已安装并选中。未添加社区服务器（可在下载页主动选择）。", download.StatusMessage);
         Assert.True(Assert.Single(download.Versions).IsInstalled);
         Assert.Equal(GameWorld.Version, world.Session.SelectedVersionId);
