@@ -4,17 +4,17 @@ internal static class Program
 {
     private static async Task<int> Main(string[] args)
     {
-        TransactionalInstaller? installer=null;
+        TransactionalInstaller? installer=null;var leaveForRecovery=false;
         try
         {
             if(args.Length==0){Console.WriteLine("Usage: BririRo.Updater --request request.json | --recover INSTALL [PID START_TICKS]");return 2;}
             // Recovery takes the install lock before waiting on the old launcher, and the journal
             // is read only under the exclusive run lock so no other updater can roll back at the
             // same time.
-            if(args[0]=="--recover"&&args.Length>=2){installer=new TransactionalInstaller(args[1]);installer.ValidateRoot([]);using (installer.AcquireInstallLock()){if(args.Length==4)await WaitParent(int.Parse(args[2]),long.Parse(args[3]),installer.Root);
+            if(args[0]=="--recover"&&args.Length>=2){installer=new TransactionalInstaller(args[1]);installer.ValidateRoot([]);using (installer.AcquireInstallLock()){var committed=false;if(args.Length==4)await WaitParent(int.Parse(args[2]),long.Parse(args[3]),installer.Root);
                 // A journal left in AwaitingHealth whose health report already arrived is
                 // committed instead of rolled back; finished journals are left alone.
-                using(new FileStream(installer.RunLock,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){var jr=installer.ReadJournal();if(jr?.Phase=="AwaitingHealth"&&installer.HasHealth(jr))installer.Commit();else if(jr is not null and not{Phase:"Committed" or "RolledBack"})installer.Rollback("恢复中断的更新");}Process.Start(TransactionalInstaller.LauncherStart(installer.Root,["--update-rolled-back"]));return 0;}}
+                using(new FileStream(installer.RunLock,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){var jr=installer.ReadJournal();if(jr?.Phase=="AwaitingHealth"&&installer.HasHealth(jr)){installer.Commit();committed=true;}else if(jr is not null and not{Phase:"Committed" or "RolledBack"})installer.Rollback("恢复中断的更新");}Process.Start(TransactionalInstaller.LauncherStart(installer.Root,committed?[]:["--update-rolled-back"]));return 0;}}
             if(args.Length!=2||args[0]!="--request")throw new InvalidDataException("更新器参数无效。");
             SafePaths.NoLinks(args[1]);
             var request=UpdateJson.Read<UpdateRequest>(args[1]);
@@ -33,20 +33,21 @@ internal static class Program
                 TransactionalInstaller.CopyFlushed(Environment.ProcessPath!,SafePaths.Under(installer.Control,"recovery/BririRo.Updater.exe"));journal=installer.Apply(request.Package,manifest);}
                 using var next=Process.Start(TransactionalInstaller.LauncherStart(installer.Root,["--update-health",journal.Nonce]))??throw new IOException("无法启动新版启动器。");
                 // Health is polled every 250 ms for up to 60 seconds, and only a report matching
-                // this journal's nonce commits.
-                var watch=Stopwatch.StartNew();while(watch.Elapsed<TimeSpan.FromSeconds(60)&&!next.HasExited){if(installer.HasHealth(journal)){installer.Commit();Console.WriteLine("RESULT update committed");return 0;}await Task.Delay(250);}
+                // this journal's nonce commits; a launcher that has exited is checked once more.
+                var watch=Stopwatch.StartNew();while(watch.Elapsed<TimeSpan.FromSeconds(60)){var exited=next.HasExited;if(installer.HasHealth(journal)){installer.Commit();Console.WriteLine("RESULT update committed");return 0;}if(exited)break;await Task.Delay(250);}
                 // If the new launcher will not exit, the files stay in place so a later recovery
                 // run can roll back.
-                if(!next.HasExited){next.CloseMainWindow();using var timeout=new CancellationTokenSource(TimeSpan.FromSeconds(10));try{await next.WaitForExitAsync(timeout.Token);}catch(OperationCanceledException){throw new IOException("新版未能退出，保留备份；关闭启动器后运行恢复程序。");}}
+                if(!next.HasExited){next.CloseMainWindow();using var timeout=new CancellationTokenSource(TimeSpan.FromSeconds(10));try{await next.WaitForExitAsync(timeout.Token);}catch(OperationCanceledException){leaveForRecovery=true;throw new IOException("新版未能退出，保留备份；关闭启动器后运行恢复程序。");}}
                 using(new FileStream(installer.RunLock,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None))installer.Rollback("新版未完成启动健康确认");
                 Process.Start(TransactionalInstaller.LauncherStart(installer.Root,["--update-rolled-back"]));Console.WriteLine("RESULT startup failed; previous version restored");return 1;}
         }
         catch(Exception ex)
         {
             Console.Error.WriteLine("更新未完成："+ex.Message);
-            // The rollback after a failure also holds the run lock, and last-error.json is written
-            // even when no rollback is needed.
-            if(installer is not null)try{var interrupted=installer.ReadJournal();if(interrupted is not null and not{Phase:"Committed" or "RolledBack"}){using var restoreLock=new FileStream(installer.RunLock,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);installer.Rollback(ex.Message);}UpdateJson.WriteDurable(SafePaths.Under(installer.Control,"last-error.json"),new{At=DateTimeOffset.UtcNow,Error=ex.Message});}catch(Exception restore){Console.Error.WriteLine("保留恢复现场："+restore.Message);}
+            // The rollback after a failure also holds the install and run locks, and is left to a
+            // recovery run while the new launcher will not exit; last-error.json is written even
+            // when no rollback is needed.
+            if(installer is not null)try{var interrupted=installer.ReadJournal();if(!leaveForRecovery&&interrupted is not null and not{Phase:"Committed" or "RolledBack"}){using var installLock=installer.AcquireInstallLock();using var restoreLock=new FileStream(installer.RunLock,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);installer.Rollback(ex.Message);}UpdateJson.WriteDurable(SafePaths.Under(installer.Control,"last-error.json"),new{At=DateTimeOffset.UtcNow,Error=ex.Message});}catch(Exception restore){Console.Error.WriteLine("保留恢复现场："+restore.Message);}
             return 1;
         }
     }

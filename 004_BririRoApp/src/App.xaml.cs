@@ -63,6 +63,7 @@ public partial class App : System.Windows.Application
                 if (updateWindow is not null) { updateWindow.Activate(); return; }
                 updateWindow = new UpdateWindow { Owner = MainWindow, DataContext = _services.Updates };
                 updateWindow.ShowDialog();
+                updateWindow = null;
             };
             MainWindow.ContentRendered += async (_, _) =>
             {

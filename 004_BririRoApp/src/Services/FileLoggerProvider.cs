@@ -31,8 +31,12 @@ public sealed class FileLoggerProvider : ILoggerProvider
                     await output.FlushAsync();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // A writer that fails completes the channel, so later entries are dropped rather
+                // than queued with nothing reading them.
+                _entries.Writer.TryComplete(ex);
+                System.Diagnostics.Trace.WriteLine(ex);
             }
         });
     }
@@ -51,8 +55,8 @@ public sealed class FileLoggerProvider : ILoggerProvider
         {
             if (!IsEnabled(level)) return;
             string text = $"{DateTimeOffset.Now:O} [{level}] {category}: {formatter(state, exception)}{(exception is null ? "" : Environment.NewLine + exception)}";
-            // TryWrite on an unbounded channel only fails after Dispose has completed it; later
-            // entries are dropped.
+            // TryWrite on an unbounded channel only fails after Dispose or a failed writer has
+            // completed it; later entries are dropped.
             writer.TryWrite(text);
         }
     }

@@ -17,7 +17,7 @@ public static class JavaCatalog
             if (!string.IsNullOrWhiteSpace(javaHome)) Add(Path.Combine(javaHome, "bin", "java.exe"), "JAVA_HOME");
             foreach (var item in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
                 if (!string.IsNullOrWhiteSpace(item)) Add(Path.Combine(item.Trim('"'), "java.exe"), "PATH");
-            Explore(Path.Combine(gameDirectory!, "runtime"), "游戏运行时");
+            if (gameDirectory is not null) Explore(Path.Combine(gameDirectory, "runtime"), "游戏运行时");
             var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
             foreach (var folder in new[] { "Java", "Eclipse Adoptium", "AdoptOpenJDK", "Amazon Corretto", "Zulu", "BellSoft" })
                 Explore(Path.Combine(programFiles, folder), "系统安装目录");

@@ -356,7 +356,7 @@ public sealed partial class MinecraftGameService
         {
         if (account.Kind != AccountKind.Offline) throw new InvalidOperationException("当前版本仅支持离线账户。");
         // RunDirectory is used when set; otherwise the game runs in GameDirectory.
-        string runDir = Path.GetFullPath(settings.RunDirectory ?? settings.GameDirectory);
+        string runDir = Path.GetFullPath(string.IsNullOrEmpty(settings.RunDirectory) ? settings.GameDirectory : settings.RunDirectory);
         SafePaths.NoLinks(runDir);
         Directory.CreateDirectory(runDir);
         using var contentLock = new FileStream(Path.Combine(settings.GameDirectory, ".bririro-content.lock"),

@@ -26,7 +26,7 @@ public sealed class TorsavexCommunityService(HttpClient http, Func<CancellationT
         await _gate.WaitAsync(token);
         try {
             // A snapshot is reused for thirty seconds; any failure still builds and caches a
-            // snapshot, so an outage is not retried until it expires.
+            // snapshot, so an outage is not retried until it expires. A caller's cancel caches none.
             if (_cached is { } cached && DateTimeOffset.UtcNow - cached.CheckedAt < TimeSpan.FromSeconds(30)) return cached;
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
             timeout.CancelAfter(TimeSpan.FromSeconds(6));
@@ -60,6 +60,7 @@ public sealed class TorsavexCommunityService(HttpClient http, Func<CancellationT
                 maintenance = mVal.GetBoolean();
                 if (svc.TryGetProperty("message", out var mt) && mt.ValueKind == JsonValueKind.String) message = Text(mt, 240);
             }
+            token.ThrowIfCancellationRequested();
             var snapshot = _cached = new CommunitySnapshot(reachable, online, max, version, ann, slug, DateTimeOffset.UtcNow) { Maintenance = maintenance, MaintenanceMessage = message };
             return snapshot;
         } finally { _gate.Release(); }

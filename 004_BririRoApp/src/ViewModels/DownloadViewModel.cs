@@ -192,14 +192,15 @@ public partial class DownloadViewModel : PageViewModel
     [RelayCommand]
     private void CancelInstall()
     {
-        // Read into a local because the field can be set to null when the install ends; a second
-        // cancel is skipped once cancellation is already requested.
+        // Read into a local because the field can be set to null when the install ends, also while
+        // the dialog is open, so it is compared again after the confirm; a second cancel is
+        // skipped once cancellation is already requested.
         var cancellation = _installCancellation;
         if (cancellation is not null && !cancellation.IsCancellationRequested &&
-            _desktop.Confirm("取消安装", "停止当前安装任务？已下载的文件会保留，下次可继续检查并安装。", "停止安装"))
+            _desktop.Confirm("取消安装", "停止当前安装任务？已下载的文件会保留，下次可继续检查并安装。", "停止安装") && cancellation == _installCancellation)
         {
             StatusMessage = "正在取消下载…";
-            _installCancellation.Cancel();
+            cancellation.Cancel();
         }
     }
 

@@ -126,9 +126,10 @@ public partial class HomeViewModel : PageViewModel
         OnPropertyChanged(nameof(LaunchButtonText));
         OnPropertyChanged(nameof(InstalledVersions));
         OnPropertyChanged(nameof(SelectedGameVersion));
-        // Only placeholder statuses starting with "需要", or "准备启动", are recomputed. Messages from a
-        // launch, such as an exit code or a failure, stay until a new launch replaces them.
-        if (!IsRunning && (LaunchStatus.StartsWith("需要", StringComparison.Ordinal) || LaunchStatus == "准备启动"))
+        // Only placeholder statuses starting with "需要", "准备启动" or the unavailable-version line
+        // are recomputed. Messages from a launch, such as an exit code or a failure, stay until a
+        // new launch replaces them.
+        if (!IsRunning && (LaunchStatus.StartsWith("需要", StringComparison.Ordinal) || LaunchStatus is "准备启动" or "所选版本文件不可用，请在版本管理中检查。"))
             LaunchStatus = _session.SelectedAccount is null ? "需要先创建离线账户。"
                 : _session.SelectedVersionId is null ? "需要先安装游戏版本。"
                 : CanLaunch ? "准备启动" : "所选版本文件不可用，请在版本管理中检查。";

@@ -86,6 +86,7 @@ public partial class LauncherSession : ObservableObject
         var account = OfflineAccount.Create(name);
         if (Accounts.Any(a => string.Equals(a.PlayerName, account.PlayerName, StringComparison.OrdinalIgnoreCase))) throw new InvalidOperationException("该玩家名已存在。");
         var previous = SelectedAccount;
+        var recent = RecentAccountId;
         Accounts.Add(account);
         SelectedAccount = account;
         RecentAccountId = account.Id;
@@ -95,7 +96,7 @@ public partial class LauncherSession : ObservableObject
         {
             Accounts.Remove(account);
             SelectedAccount = previous;
-            RecentAccountId = previous?.Id;
+            RecentAccountId = recent;
             if (DefaultAccountId == account.Id) DefaultAccountId = null;
 
             throw;

@@ -353,8 +353,9 @@ public partial class SettingsViewModel : PageViewModel
     public async Task UseExistingGameDirectoryAsync(string directory)
     {
         // The settings are loaded before the hook runs. The save then writes that loaded state
-        // with only the directory replaced.
+        // with only the directory replaced; as in the memory save, a load warning stops the write.
         var current = await _store.LoadAsync();
+        if (current.Warning is not null) throw new InvalidDataException(current.Warning);
         if (BeforeGameDirectoryChange is not null) await BeforeGameDirectoryChange();
         // The directory is stored as a full path, so relative input is resolved against the
         // current working directory.
@@ -435,6 +436,7 @@ public partial class SettingsViewModel : PageViewModel
             if (major is null) continue;
             JavaPath = candidate;
             await SaveJavaAsync();
+            if (StatusMessage.StartsWith("Java 设置未保存", StringComparison.Ordinal)) return;
             StatusMessage = $"检测到 Java {major} 并保存：{candidate}。启动时会检查与所选版本是否兼容。";
             return;
         }

@@ -258,7 +258,7 @@ public partial class WorldManagerViewModel : ObservableObject
             "\n\n将创建新的 ZIP 备份，不修改原存档。备份包含世界和可能的玩家信息，请妥善保管；不会自动上传。请先关闭游戏与编辑该存档的工具。", "开始备份")) return;
         // The target is checked again after the dialog; a changed instance or game directory means
         // the chosen world may no longer be the one confirmed.
-        if (!canStart() || _instanceId != id || !settings.GameDirectory.Equals(config.GameDirectory, StringComparison.OrdinalIgnoreCase)) { Status = "目标实例或任务状态已变化，请重新选择存档。"; return; }
+        if (!canStart() || _instanceId != id || !settings.GameDirectory.Trim().Equals(config.GameDirectory, StringComparison.OrdinalIgnoreCase)) { Status = "目标实例或任务状态已变化，请重新选择存档。"; return; }
         IsBackupWorking = true;
         IsBusy = true; HasByteProgress = false; Percent = 0; ProgressText = ""; _cancel = new CancellationTokenSource();
         Status = "正在检查世界是否关闭…";

@@ -10,12 +10,14 @@ public sealed class TestDesktop : IDesktopService
     public string Directory { get; set; } = "";
     public string Java { get; set; } = "";
     public bool Accept { get; set; } = true;
+    /// <summary>Runs while a confirm dialog is open, as the UI thread's other work does.</summary>
+    public Action? DuringConfirm { get; set; }
     public List<string> Opened { get; } = [];
     public string ChooseDirectory(string current) => Directory;
     public string ChooseJavaExecutable() => Java;
     public void OpenDirectory(string path) => Opened.Add(path);
     public void OpenWebsite(string url) => Opened.Add(url);
-    public bool Confirm(string title, string message, string acceptLabel = "确认") => Accept;
+    public bool Confirm(string title, string message, string acceptLabel = "确认") { DuringConfirm?.Invoke(); return Accept; }
 }
 
 /// <summary>Answers every request from the test's own function; unknown requests get 404.</summary>

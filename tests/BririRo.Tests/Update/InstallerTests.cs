@@ -1,3 +1,4 @@
+using System.Reflection;
 using Xunit;
 using BririRo.Update;
 
@@ -81,5 +82,28 @@ public sealed class InstallerTests : IDisposable
         Assert.Throws<InvalidDataException>(() => installer.Apply(zip, bad));
         Assert.Null(installer.ReadJournal());
         Assert.Equal(("old exe", "old dll"), (Read(root, "BririRo.App.exe"), Read(root, "BririRo.App.dll")));
+    }
+
+    /// <summary>Runs the updater program itself, in this process.</summary>
+    private static Task<int> Updater(params string[] args)
+        => (Task<int>)Assembly.Load("BririRo.Updater").GetType("Program")!
+            .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [args])!;
+
+    [Fact]
+    public async Task FailedRequestLeavesAnotherUpdatersInstallAlone()
+    {
+        var root = _kit.Install();
+        var (zip, manifest) = _kit.Pack(UpdateKit.NewFiles);
+        var installer = new TransactionalInstaller(root);
+        installer.Apply(zip, manifest);
+        var envelope = Path.Combine(_kit.Dir, "manifest.json");
+        File.WriteAllText(envelope, "{}");
+        var request = Path.Combine(_kit.Dir, "request.json");
+        UpdateJson.WriteDurable(request, new UpdateRequest(root, zip, envelope, 999999, 0, "stable", "1.19.0", 2900, []));
+        // The first updater holds the install lock while it waits for the health report.
+        using (installer.AcquireInstallLock())
+            Assert.Equal(1, await Updater("--request", request));
+        Assert.Equal("AwaitingHealth", installer.ReadJournal()!.Phase);
+        Assert.Equal("new exe", Read(root, "BririRo.App.exe"));
     }
 }

@@ -19,6 +19,8 @@ public class JavaAndLaunchTests
         var found = await world.Game.ResolveJavaAsync(GameWorld.Version, world.Settings(java17), CancellationToken.None, false, new SyncProgress(status));
         Assert.Equal((java17, 17), found);
         Assert.StartsWith("检测", status[0]);
+        // A scan without a game directory still finds the configured runtime.
+        Assert.Contains(await JavaCatalog.ScanAsync(null, java17, CancellationToken.None), x => (x.Path, x.Major) == (java17, 17));
 
         string java8 = world.WriteJava(Path.Combine(world.Root, "jdk8", "bin", "java"), "1.8.0_392");
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => world.Game.ResolveJavaAsync(GameWorld.Version, world.Settings(java8), CancellationToken.None, false, null));
@@ -68,6 +70,18 @@ public class JavaAndLaunchTests
         Assert.Contains("-Xmx4096M", args);
         // "Join the community server" is on by default.
         Assert.Equal(TorsavexCommunityService.Address, args[Array.IndexOf(args, "--server") + 1]);
+    }
+
+    [Fact]
+    public async Task LaunchWithAnEmptyRunDirectoryRunsInTheGameDirectory()
+    {
+        using var world = new GameWorld();
+        await world.Game.InstallAsync(GameWorld.Version, world.Settings(), null, CancellationToken.None);
+        string record = Path.Combine(world.Root, "args.txt");
+        string java = world.WriteJava(Path.Combine(world.Root, "jdk17", "bin", "java"), "17.0.1", record);
+        Assert.Equal(0, await world.Game.LaunchAsync(GameWorld.Version, OfflineAccount.Create("Steve"), world.Settings(java) with { RunDirectory = "" }, null, CancellationToken.None));
+        string[] args = File.ReadAllLines(record);
+        Assert.Equal(world.GameDirectory, args[Array.IndexOf(args, "--gameDir") + 1]);
     }
 
     [Fact]

@@ -83,8 +83,16 @@ public class LauncherJobTests
         Assert.StartsWith("引用失败：未找到有效版本。", instances.StatusMessage);
         Assert.Equal(world.GameDirectory, world.SettingsPage.GameDirectory);
 
-        // Choosing the launcher folder that holds .minecraft finds the game inside it.
+        // Choosing the launcher folder that holds .minecraft finds the game inside it; a settings
+        // file that can't be read is kept rather than replaced by defaults.
         world.Desktop.Directory = Path.Combine(world.Root, "PCL");
+        var store = new JsonSettingsStore(world.DataDirectory);
+        Directory.CreateDirectory(world.DataDirectory);
+        File.WriteAllText(store.FilePath, "{broken");
+        await instances.ImportDirectoryCommand.ExecuteAsync(null);
+        Assert.StartsWith("引用失败：", instances.StatusMessage);
+        Assert.Equal("{broken", File.ReadAllText(store.FilePath));
+        File.Delete(store.FilePath);
         await instances.ImportDirectoryCommand.ExecuteAsync(null);
         Assert.Equal(other, world.SettingsPage.GameDirectory);
         Assert.Equal(other, (await new JsonSettingsStore(world.DataDirectory).LoadAsync()).Settings.GameDirectory);

@@ -33,6 +33,21 @@ public class VersionInstallTests
     }
 
     [Fact]
+    public async Task CancelConfirmedAfterTheInstallEndedLeavesItsResult()
+    {
+        using var gate = new ManualResetEventSlim();
+        using var world = await new GameWorld(before: r => { if (r.RequestUri!.AbsolutePath.EndsWith("client.jar")) gate.Wait(); return null; }).StartAsync();
+        var download = new DownloadViewModel(world.Game, world.Session, world.SettingsPage, world.Desktop, new NavigationService());
+        await download.LoadVersionsCommand.ExecuteAsync(null);
+        download.SelectedVersion = Assert.Single(download.Versions);
+        var install = download.InstallCommand.ExecuteAsync(null);
+        // The install finishes while the cancel dialog is still open.
+        world.Desktop.DuringConfirm = () => { gate.Set(); install.Wait(); };
+        download.CancelInstallCommand.Execute(null);
+        Assert.StartsWith("1.20.1 已安装并选中。", download.StatusMessage);
+    }
+
+    [Fact]
     public async Task RefusesAnUnsafeVersionIdBeforeAnyDownload()
     {
         using var world = new GameWorld();
