@@ -95,7 +95,7 @@ public class LauncherJobTests
         File.Delete(store.FilePath);
         await instances.ImportDirectoryCommand.ExecuteAsync(null);
         Assert.Equal(other, world.SettingsPage.GameDirectory);
-        Assert.Equal(other, (await new JsonSettingsStore(world.DataDirectory).LoadAsync()).Settings.GameDirectory);
+        Assert.Equal(other, (await store.LoadAsync()).Settings.GameDirectory);
         Assert.Equal(GameWorld.Version, world.Session.SelectedVersionId);
         Assert.Equal(GameWorld.Version, Assert.Single(instances.Instances).VersionId);
     }
