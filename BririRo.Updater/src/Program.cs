@@ -14,7 +14,7 @@ internal static class Program
             if(args[0]=="--recover"&&args.Length>=2){installer=new TransactionalInstaller(args[1]);installer.ValidateRoot([]);using (installer.AcquireInstallLock()){var committed=false;if(args.Length==4)await WaitParent(int.Parse(args[2]),long.Parse(args[3]),installer.Root);
                 // A journal left in AwaitingHealth whose health report already arrived is
                 // committed instead of rolled back; finished journals are left alone.
-                using(new FileStream(installer.RunLock,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){var jr=installer.ReadJournal();if(jr?.Phase=="AwaitingHealth"&&installer.HasHealth(jr)){installer.Commit();committed=true;}else if(jr is not null and not{Phase:"Committed" or "RolledBack"})installer.Rollback("恢复中断的更新");}Process.Start(TransactionalInstaller.LauncherStart(installer.Root,committed?[]:["--update-rolled-back"]));return 0;}}
+                using(new FileStream(installer.RunLock,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){var journal=installer.ReadJournal();if(journal?.Phase=="AwaitingHealth"&&installer.HasHealth(journal)){installer.Commit();committed=true;}else if(journal is not null and not{Phase:"Committed" or "RolledBack"})installer.Rollback("恢复中断的更新");}Process.Start(TransactionalInstaller.LauncherStart(installer.Root,committed?[]:["--update-rolled-back"]));return 0;}}
             if(args.Length!=2||args[0]!="--request")throw new InvalidDataException("更新器参数无效。");
             SafePaths.NoLinks(args[1]);
             var request=UpdateJson.Read<UpdateRequest>(args[1]);
@@ -64,6 +64,6 @@ internal static class Program
         }
         // A process with the same PID but a different start time is a reused PID, so there is
         // nothing to wait for.
-        using(process){if((process.StartTime.ToUniversalTime()).Ticks!=ticks)return;var module=process.MainModule?.FileName;if(!string.Equals(module,Path.Combine(root,"BririRo.App.exe"),StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("请求进程不属于此启动器。");using var timeout=new CancellationTokenSource(TimeSpan.FromSeconds(45));await process.WaitForExitAsync(timeout.Token);}
+        using(process){if(process.StartTime.ToUniversalTime().Ticks!=ticks)return;var module=process.MainModule?.FileName;if(!string.Equals(module,Path.Combine(root,"BririRo.App.exe"),StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("请求进程不属于此启动器。");using var timeout=new CancellationTokenSource(TimeSpan.FromSeconds(45));await process.WaitForExitAsync(timeout.Token);}
     }
 }
