@@ -1,6 +1,6 @@
 // Stand-in for the publisher's release signing: packs a folder of release files into the package zip
 // and writes its signed manifest envelope with the stand-in Ed25519 key (standin-release-key.txt, raw
-// private key in base64; its public half is the key in 002_BririRoUpdate/src/trust.json).
+// private key in base64; its public half is the key in BririRo.Update/src/trust.json).
 using System.IO.Compression;
 using System.Text.Json;
 using BririRo.Update;
