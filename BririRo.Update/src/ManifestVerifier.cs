@@ -54,7 +54,7 @@ public sealed class ManifestVerifier(UpdateConfiguration configuration){
       ?? throw new InvalidDataException("更新清单无效。");
     if(m.Protocol!=1||m.Product!="BririRo"||m.Runtime!="win-x64-selfcontained"||
        m.Channel!=channel||m.Build<=0||
-      m.MinimumUpdater<1||m.MinimumUpdater>1||m.Notes.Length>12000) throw new InvalidDataException("更新协议、通道或更新器版本不兼容。");
+      m.MinimumUpdater<1||m.MinimumUpdater>ProductVersion.Updater||m.Notes.Length>12000) throw new InvalidDataException("更新协议、通道或更新器版本不兼容。");
     // Comparing the version with itself only forces Parse to reject a malformed version early.
     _=ReleaseVersion.Compare(m.Version,m.Version);
     if(channel=="stable"&&m.Version.Contains('-'))throw new InvalidDataException("稳定通道不能发布预览版本。");

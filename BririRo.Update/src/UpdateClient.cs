@@ -77,7 +77,7 @@ public sealed class UpdateClient
                     response.EnsureSuccessStatusCode();
                     // The declared length is checked first, and the streamed count is checked as
                     // well because the header may be absent or wrong.
-                    if (response.Content.Headers.ContentLength > 1048576)
+                    if (response.Content.Headers.ContentLength > ManifestVerifier.MaximumManifestBytes)
                         throw new InvalidDataException("更新清单过大。");
                     using var memory = new MemoryStream();
                     await using var input = await response.Content.ReadAsStreamAsync(timeout.Token).ConfigureAwait(false);
@@ -85,7 +85,7 @@ public sealed class UpdateClient
                     int read;
                     while ((read = await input.ReadAsync(buffer, timeout.Token).ConfigureAwait(false)) > 0)
                     {
-                        if (memory.Length + read > 1048576) throw new InvalidDataException("更新清单过大。");
+                        if (memory.Length + read > ManifestVerifier.MaximumManifestBytes) throw new InvalidDataException("更新清单过大。");
                         await memory.WriteAsync(buffer.AsMemory(0, read), timeout.Token).ConfigureAwait(false);
                     }
                     bytes = memory.ToArray();
