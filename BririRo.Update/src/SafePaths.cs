@@ -70,22 +70,21 @@ public static class SafePaths{
     foreach(var e in z.Entries){
       RequireManaged(e.FullName);
       const int symbolicLink=0xA000; // POSIX S_IFLNK encoded in ZIP external attrs
-      // 1024 is the DOS reparse-point attribute bit, which catches Windows-made links that carry
-      // no POSIX mode.
+      // The DOS reparse-point attribute bit catches Windows-made links that carry no POSIX mode.
       if((e.ExternalAttributes>>16&0xF000)==symbolicLink||
-        (e.ExternalAttributes&1024)!=0||
-        !seen.Add(e.FullName)||!expected.TryGetValue(e.FullName,out var sig)||
-        e.Length!=sig.Size)
+        (e.ExternalAttributes&(int)FileAttributes.ReparsePoint)!=0||
+        !seen.Add(e.FullName)||!expected.TryGetValue(e.FullName,out var file)||
+        e.Length!=file.Size)
         throw new InvalidDataException("更新压缩包结构不安全或与签名清单不符。");
       using var input=e.Open();
       // The entry is hashed before anything is written, so a bad entry aborts before its file is
       // created.
-      if(!Convert.ToHexString(SHA256.HashData(input)).Equals(sig.Sha256,
+      if(!Convert.ToHexString(SHA256.HashData(input)).Equals(file.Sha256,
         StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("更新压缩包内容损坏。");
       if(extractTo!=null){
         // The target comes from the manifest entry's path, not the zip's name, even though both
         // match case-insensitively.
-        var target=Under(extractTo,sig.Path);
+        var target=Under(extractTo,file.Path);
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
         // The entry is reopened because the hashing pass consumed the first stream; CreateNew
         // fails if the file already exists.
