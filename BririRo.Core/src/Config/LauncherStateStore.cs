@@ -31,10 +31,10 @@ public sealed class LauncherStateStore {
             if (state.Accounts is null || state.Accounts.Any(a => a.Kind != AccountKind.Offline || !OfflineAccount.IsValidName(a.PlayerName) || a.Id != OfflineAccount.CreateUuid(a.PlayerName))) {
                 throw new InvalidDataException("账户状态文件包含无效数据。");
             }
-            // The null check above makes Accounts non-null here. Duplicate Ids are rejected.
-            if (state.Accounts?.Select(a => a.Id).Distinct().Count() != state.Accounts?.Count) throw new InvalidDataException("账户状态文件包含重复玩家。");
+            // Duplicate Ids are rejected.
+            if (state.Accounts.Select(a => a.Id).Distinct().Count() != state.Accounts.Count) throw new InvalidDataException("账户状态文件包含重复玩家。");
             // Names are compared ignoring case, so "Steve" and "steve" count as the same player.
-            if (state.Accounts?.Select(a => a.PlayerName).Distinct(StringComparer.OrdinalIgnoreCase).Count() != state.Accounts?.Count)
+            if (state.Accounts.Select(a => a.PlayerName).Distinct(StringComparer.OrdinalIgnoreCase).Count() != state.Accounts.Count)
                 throw new InvalidDataException("账户状态文件包含同名玩家。");
             if (state.InstancePreferences is not null) {
                 foreach (var (versionId, preferences) in state.InstancePreferences) {

@@ -8,6 +8,6 @@ public enum MinecraftVersionType { Release, Snapshot, OldBeta, OldAlpha }
 public enum ModLoaderKind { Fabric, Forge, NeoForge, Quilt }
 
 /// <summary>
-/// System presumably follows the operating system theme.
+/// System follows the operating system theme.
 /// </summary>
 public enum AppTheme { Light, Dark, System }
