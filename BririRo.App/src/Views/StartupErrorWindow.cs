@@ -15,10 +15,10 @@ public sealed class StartupErrorWindow : Window
         Width = 520;
         Height = 260;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        var panel = new System.Windows.Controls.StackPanel { Margin = new Thickness(28) };
+        var panel = new StackPanel { Margin = new Thickness(28) };
         panel.Children.Add(new TextBlock { Text = "启动器暂时无法启动", FontSize = 21, Margin = new Thickness(0, 0, 0, 16) });
         panel.Children.Add(new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap, MaxHeight = 110 });
-        var close = new System.Windows.Controls.Button { Content = "关闭", HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 18, 0, 0) };
+        var close = new Button { Content = "关闭", HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 18, 0, 0) };
         close.Click += (_, _) => Close();
         panel.Children.Add(close);
         Content = panel;
