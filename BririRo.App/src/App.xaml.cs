@@ -26,9 +26,9 @@ public partial class App : System.Windows.Application
             int nonceIndex = Array.IndexOf(e.Args, "--update-health");
             string? nonce = nonceIndex >= 0 && nonceIndex + 1 < e.Args.Length ? e.Args[nonceIndex + 1] : null;
             // An unfinished update is handed to the recovery updater unless this is the
-            // health-check launch of build 2900 carrying the journal's own nonce.
+            // health-check launch of this build carrying the journal's own nonce.
             if (journal is not null && journal.Phase is not "Committed" and not "RolledBack" &&
-                (journal.Phase != "AwaitingHealth" || nonce != journal.Nonce || journal.Build != 2900L))
+                (journal.Phase != "AwaitingHealth" || nonce != journal.Nonce || journal.Build != ProductVersion.Build))
             {
                 var recovery = SafePaths.Under(installer.Control, "recovery/BririRo.Updater.exe");
                 if (!File.Exists(recovery)) throw new IOException("检测到中断更新，请从完整官方包运行 BririRo.Updater --recover 启动器目录。");
@@ -72,7 +72,7 @@ public partial class App : System.Windows.Application
                 await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
                 // Health is acknowledged only after the window has rendered, so a build that
                 // cannot show its UI is never marked good.
-                if (nonce is not null) installer.Acknowledge(nonce, 2900L);
+                if (nonce is not null) installer.Acknowledge(nonce, ProductVersion.Build);
                 // After a rollback the startup check is skipped, so the rejected update is not
                 // offered again at once.
                 if (!e.Args.Contains("--update-rolled-back")) await _services.Updates.CheckAtStartupAsync();

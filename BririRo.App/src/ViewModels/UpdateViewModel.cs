@@ -3,8 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using BririRo.Update;
-using SecurityPath = BririRo.Update.SafePaths;
-using UpdateTransaction = BririRo.Update.TransactionalInstaller;
 using System.IO;
 using System.Windows;
 
@@ -52,7 +50,7 @@ public partial class UpdateViewModel : ObservableObject
         IsBusy = true; try
         {
             Status = "正在安全检查更新…";
-            var offer = await _client.CheckAsync(_settings.UpdateChannel, typeof(UpdateViewModel).Assembly.GetName().Version?.ToString(3) ?? "1.0.0", 2900, manual);
+            var offer = await _client.CheckAsync(_settings.UpdateChannel, typeof(UpdateViewModel).Assembly.GetName().Version?.ToString(3) ?? "1.0.0", ProductVersion.Build, manual);
             _offer = offer; HasUpdate = offer is not null;
             if (offer is not null)
             {
@@ -86,7 +84,7 @@ public partial class UpdateViewModel : ObservableObject
             string root = AppContext.BaseDirectory;
             // Root validation takes the game and data directories so the update root is checked
             // against them before anything is downloaded.
-            new UpdateTransaction(root).ValidateRoot([_settings.GameDirectory, _settings.DataDirectory]);
+            new TransactionalInstaller(root).ValidateRoot([_settings.GameDirectory, _settings.DataDirectory]);
             var progress = new Progress<UpdateProgress>(p => { Status = p.Stage; Percent = p.Percent; DownloadDetails = $"{p.Bytes / 1048576.0:F1} / {p.Total / 1048576.0:F1} MiB · {p.BytesPerSecond / 1048576.0:F2} MiB/s"; });
             string payload = await _client.DownloadAsync(_offer, progress, _download.Token);
             _download.Token.ThrowIfCancellationRequested();
@@ -95,17 +93,17 @@ public partial class UpdateViewModel : ObservableObject
             Status = "准备重启并安装…";
             // Each handoff gets its own GUID-named work folder, so a retry never reuses files from
             // an earlier attempt.
-            string work = Path.Combine(_client.CacheDirectory, "work", Guid.NewGuid().ToString("N")); Directory.CreateDirectory(work); SecurityPath.NoLinks(work);
+            string work = Path.Combine(_client.CacheDirectory, "work", Guid.NewGuid().ToString("N")); Directory.CreateDirectory(work); SafePaths.NoLinks(work);
             string updater = Path.Combine(work, "BririRo.Updater.exe");
             // The updater is copied out of the install root because the root is what gets
             // replaced; running it from there would lock its own file.
-            UpdateTransaction.CopyFlushed(Path.Combine(root, "BririRo.Updater.exe"), updater);
+            TransactionalInstaller.CopyFlushed(Path.Combine(root, "BririRo.Updater.exe"), updater);
             string manifest = Path.Combine(work, "manifest.json"); UpdateClient.WriteBytes(manifest, _offer.Envelope);
             using var parent = Process.GetCurrentProcess();
             string request = Path.Combine(work, "request.json");
             // Process id plus UTC start ticks identify this launcher instance, so a later process
             // that reuses the id is not mistaken for it.
-            UpdateJson.WriteDurable(request, new UpdateRequest(root, payload, manifest, parent.Id, parent.StartTime.ToUniversalTime().Ticks, _offer.Manifest.Channel, typeof(UpdateViewModel).Assembly.GetName().Version?.ToString(3) ?? "1.0.0", 2900, [_settings.GameDirectory, _settings.DataDirectory]));
+            UpdateJson.WriteDurable(request, new UpdateRequest(root, payload, manifest, parent.Id, parent.StartTime.ToUniversalTime().Ticks, _offer.Manifest.Channel, typeof(UpdateViewModel).Assembly.GetName().Version?.ToString(3) ?? "1.0.0", ProductVersion.Build, [_settings.GameDirectory, _settings.DataDirectory]));
             var start = new ProcessStartInfo(updater) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = work }; start.ArgumentList.Add("--request"); start.ArgumentList.Add(request);
             using var process = Process.Start(start) ?? throw new IOException("无法启动独立更新器。");
             // 等短时间确认更新器已接管；若立即失败则保持启动器继续运行以便重试。
