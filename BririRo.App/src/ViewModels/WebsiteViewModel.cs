@@ -12,13 +12,12 @@ public partial class WebsiteViewModel : PageViewModel
     [ObservableProperty] private bool isLoading;
     [ObservableProperty] private bool needsRuntime;
     /// <summary>
-    /// Back and Forward enable themselves from these flags, which the browser view is expected to
-    /// keep in sync.
+    /// Back and Forward enable themselves from these flags, which the browser view keeps in sync.
     /// </summary>
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(BackCommand))] private bool canGoBack;
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ForwardCommand))] private bool canGoForward;
     public WebsiteViewModel(string profileDirectory, IDesktopService desktop) : base("TORSAVEX 官网", "论坛、商城与我的家园 · 使用官网账户登录")
-    { _desktop = desktop; ProfileDirectory = profileDirectory; address = "https://www.torsavex.example/"; status = "正在准备网页…"; }
+    { _desktop = desktop; ProfileDirectory = profileDirectory; address = WebsiteNavigationPolicy.Home; status = "正在准备网页…"; }
     public string ProfileDirectory { get; }
     public event Action<string>? NavigationRequested;
     /// <summary>
@@ -40,6 +39,6 @@ public partial class WebsiteViewModel : PageViewModel
     /// nothing happens.
     /// </summary>
     [RelayCommand] private void OpenBrowser() { if (WebsiteNavigationPolicy.CanOpenExternally(Address)) _desktop.OpenWebsite(Address); }
-    [RelayCommand] private void InstallRuntime() => _desktop.OpenWebsite("https://developer.microsoft.com/microsoft-edge/webview2/#download-section");
+    [RelayCommand] private void InstallRuntime() => _desktop.OpenWebsite(WebsiteNavigationPolicy.RuntimeDownload);
     public void OpenExternal(string url) { if (WebsiteNavigationPolicy.CanOpenExternally(url)) _desktop.OpenWebsite(url); }
 }
