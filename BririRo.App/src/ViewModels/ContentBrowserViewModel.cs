@@ -135,8 +135,7 @@ public partial class ContentBrowserViewModel : ObservableObject
       // list stays fixed during installation.
       if (IsInstalling) return;
       Status = "正在搜索 Modrinth…";
-      var kind = Kind;
-      var page = await _service.SearchPageAsync(kind, SearchText, SelectedSort, GameVersion.Trim(), LoaderFilter(), offset, token);
+      var page = await _service.SearchPageAsync(Kind, SearchText, SelectedSort, GameVersion.Trim(), LoaderFilter(), offset, token);
       var projects = page.Items;
       // The service may finish after a newer search started; checking the token here stops old
       // results from overwriting the list.
