@@ -15,7 +15,7 @@ public partial class ContentBrowserViewModel : ObservableObject
   private readonly LauncherSession _session;
   private readonly IDesktopService _desktop;
   private readonly MinecraftGameService _game;
-  private CancellationTokenSource? _search, _versions, _install;
+  private CancellationTokenSource? _searchCancel, _versionsCancel, _installCancel;
   public bool CanPrevious => !IsSearching && !IsInstalling && _offset > 0;
   /// <summary>
   /// Pages are 30 items. Next is offered only while more results remain and the next offset stays
@@ -122,10 +122,10 @@ public partial class ContentBrowserViewModel : ObservableObject
 
   private async Task SearchCoreAsync(bool debounce, int offset = 0)
   {
-    _search?.Cancel();
+    _searchCancel?.Cancel();
     // Each search gets its own source and cancels the previous one, so typing quickly leaves at
     // most one request whose results reach Projects.
-    var cancel = new CancellationTokenSource(); _search = cancel; var token = cancel.Token;
+    var cancel = new CancellationTokenSource(); _searchCancel = cancel; var token = cancel.Token;
     IsSearching = true; SelectedProject = null;
     try
     {
@@ -150,12 +150,12 @@ public partial class ContentBrowserViewModel : ObservableObject
     }
     catch (OperationCanceledException) { }
     catch (Exception exception) { if (!token.IsCancellationRequested) Status = "搜索失败：" + exception.Message; }
-    finally { if (ReferenceEquals(_search, cancel)) { _search = null; IsSearching = false; } cancel.Dispose(); }
+    finally { if (ReferenceEquals(_searchCancel, cancel)) { _searchCancel = null; IsSearching = false; } cancel.Dispose(); }
   }
   private async Task LoadVersionsAsync(ContentProject? project)
   {
-    _versions?.Cancel();
-    var cancel = new CancellationTokenSource(); _versions = cancel;
+    _versionsCancel?.Cancel();
+    var cancel = new CancellationTokenSource(); _versionsCancel = cancel;
     Versions.Clear(); SelectedVersion = null;
     try
     {
@@ -171,7 +171,7 @@ public partial class ContentBrowserViewModel : ObservableObject
     }
     catch (OperationCanceledException) { }
     catch (Exception exception) { if (!cancel.IsCancellationRequested) Status = "读取版本失败：" + exception.Message; }
-    finally { if (ReferenceEquals(_versions, cancel)) _versions = null; cancel.Dispose(); }
+    finally { if (ReferenceEquals(_versionsCancel, cancel)) _versionsCancel = null; cancel.Dispose(); }
   }
   [RelayCommand] private async Task InstallAsync()
   {
@@ -179,7 +179,7 @@ public partial class ContentBrowserViewModel : ObservableObject
     // These are captured before awaiting so later selection or kind changes do not alter the
     // install in progress.
     var project = SelectedProject!; var version = SelectedVersion!; var type = Kind;
-    IsInstalling = true; _install = new CancellationTokenSource();
+    IsInstalling = true; _installCancel = new CancellationTokenSource();
     try
     {
       if (_game.IsGameRunning) throw new InvalidOperationException("请先关闭 Minecraft 再安装内容。");
@@ -188,7 +188,7 @@ public partial class ContentBrowserViewModel : ObservableObject
       // version.
       if (instance.MinecraftVersion != GameVersion.Trim()) throw new InvalidOperationException("筛选版本与当前实例不一致，请选择正确实例后安装。");
       Status = "正在核对兼容性与官方前置依赖…";
-      var plan = await _service.PlanAsync(project, version, instance, type, _install.Token);
+      var plan = await _service.PlanAsync(project, version, instance, type, _installCancel.Token);
       var shader = type == "shader" && instance.ShaderLoader is null ? "\n未检测到光影加载器；本次仅下载文件，不能直接启用光影。" : "";
       var names = string.Join("\n", plan.Versions.Select(v => "• " + v.Name + " · " + v.VersionNumber));
       // Nothing is downloaded until the user confirms the plan, which lists the project and its
@@ -196,14 +196,14 @@ public partial class ContentBrowserViewModel : ObservableObject
       if (!_desktop.Confirm("确认安装到当前游戏目录", project.Title + "\n" + instance.Label + "\n" + (Path.GetFullPath(instance.GameDirectory).Equals(Path.GetFullPath(_settings.GameDirectory), StringComparison.OrdinalIgnoreCase) ? "同一游戏目录下的版本共享内容。" : "仅影响此独立实例。") + "\n\n将安装项目与官方必需依赖：\n" + names + shader, "下载并安装")) { Status = "安装已取消。"; return; }
       var progress = new Progress<UpdateProgress>(p => { Percent = p.Percent; Status = p.Stage; ProgressText = $"{p.Bytes / 1048576.0:F1} / {p.Total / 1048576.0:F1} MiB · {p.BytesPerSecond / 1048576.0:F2} MiB/s"; });
       // Runs on the thread pool; Progress still reports back on the UI thread it was created on.
-      await Task.Run(() => _service.InstallAsync(plan, progress, _install.Token));
+      await Task.Run(() => _service.InstallAsync(plan, progress, _installCancel.Token));
       Status = type == "mod" ? "安装完成，下次启动游戏时加载。" : type == "shader" ? "光影文件已安装，请在游戏内选择；未检测到加载器时需先安装兼容加载器。" : "资源包已安装，请在游戏设置 → 资源包中启用。";
     }
     catch (OperationCanceledException) { Status = "下载已取消，原有文件保留。"; }
     catch (Exception exception) { Status = "安装未完成：" + exception.Message; }
-    finally { _install.Dispose(); _install = null; IsInstalling = false; }
+    finally { _installCancel.Dispose(); _installCancel = null; IsInstalling = false; }
   }
-  [RelayCommand] private void Cancel() => _install?.Cancel();
+  [RelayCommand] private void Cancel() => _installCancel?.Cancel();
   [RelayCommand] private void OpenFolder()
   {
     try

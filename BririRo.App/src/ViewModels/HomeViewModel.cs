@@ -167,7 +167,7 @@ public partial class HomeViewModel : PageViewModel
         if (!CanLaunch) { _navigation.Navigate(PageId.Instances); return; }
         await LaunchAsync();
     }
-    [RelayCommand] private async Task RefreshCommunityAsync() { ServerStatus = "正在查询服务器…"; var d = await _community.GetAsync(); ServerStatus = d.Status; CommunityNotice = d.Maintenance == true ? d.MaintenanceMessage + " · " + d.Announcement : d.Announcement; }
+    [RelayCommand] private async Task RefreshCommunityAsync() { ServerStatus = "正在查询服务器…"; var snapshot = await _community.GetAsync(); ServerStatus = snapshot.Status; CommunityNotice = snapshot.Maintenance == true ? snapshot.MaintenanceMessage + " · " + snapshot.Announcement : snapshot.Announcement; }
     [RelayCommand] private void OpenCommunity() => _navigation.OpenWebsite();
     [RelayCommand] private void OpenCommunityPage(string? page) => _navigation.OpenWebsite(page);
     /// <summary>
