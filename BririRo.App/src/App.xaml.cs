@@ -7,7 +7,7 @@ using BririRo.Update;
 
 namespace BririRo.App;
 
-public partial class App : System.Windows.Application
+public partial class App : Application
 {
     private AppServices? _services;
     private FileStream? _runLock;
@@ -16,8 +16,7 @@ public partial class App : System.Windows.Application
         base.OnStartup(e);
         DispatcherUnhandledException += (_, args) =>
         {
-            var serviceLogger = _services?.LoggerFactory.CreateLogger("Unhandled");
-            if (serviceLogger is not null) serviceLogger.LogCritical(args.Exception, "Unhandled UI exception.");
+            _services?.LoggerFactory.CreateLogger("Unhandled").LogCritical(args.Exception, "Unhandled UI exception.");
         };
         try
         {

@@ -8,7 +8,7 @@ namespace BririRo.App.Controls;
 /// <summary>Fades each new status text in while motion is allowed.</summary>
 public class AnimatedStatusTextBlock : TextBlock
 {
-    // The callback joins TextBlock's own; OnPropertyChanged is sealed in FrameworkElement.
+    // The callback joins TextBlock's own; OnPropertyChanged is sealed in TextBlock.
     static AnimatedStatusTextBlock() => TextProperty.OverrideMetadata(typeof(AnimatedStatusTextBlock),
         new FrameworkPropertyMetadata((d, _) => ((AnimatedStatusTextBlock)d).Fade()));
 
