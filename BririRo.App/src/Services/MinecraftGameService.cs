@@ -34,17 +34,17 @@ public sealed partial class MinecraftGameService
 
     public MinecraftGameService(HttpClient http, ILogger logger, BmclMirrorHandler? mirror = null)
     {
-        this._http = http;
-        this._logger = logger;
+        _http = http;
+        _logger = logger;
         _mirror = mirror;
     }
 
     public async Task<IReadOnlyList<MinecraftVersion>> GetVersionsAsync(CancellationToken token = default)
     {
-        using HttpResponseMessage response = await this._http.GetAsync("https://piston-meta.mojang.com/mc/game/version_manifest_v2.json", token);
+        using HttpResponseMessage response = await _http.GetAsync("https://piston-meta.mojang.com/mc/game/version_manifest_v2.json", token);
         response.EnsureSuccessStatusCode();
         await using Stream stream = await response.Content.ReadAsStreamAsync(token);
-        using JsonDocument json = await JsonDocument.ParseAsync(stream, default(JsonDocumentOptions), token);
+        using JsonDocument json = await JsonDocument.ParseAsync(stream, default, token);
         List<MinecraftVersion> result = new List<MinecraftVersion>();
         foreach (JsonElement item in json.RootElement.GetProperty("versions").EnumerateArray())
         {
@@ -68,10 +68,10 @@ public sealed partial class MinecraftGameService
 
     private MinecraftLauncher CreateLauncher(LauncherSettings settings)
     {
-        MinecraftLauncherParameters parameters = MinecraftLauncherParameters.CreateDefault(CreateGamePath(settings), this._http);
+        MinecraftLauncherParameters parameters = MinecraftLauncherParameters.CreateDefault(CreateGamePath(settings), _http);
         // DownloadConcurrency bounds both parallel file checks and downloads in the CmlLib
         // installer.
-        parameters.GameInstaller = new ParallelGameInstaller(settings.DownloadConcurrency, settings.DownloadConcurrency, 2048, this._http);
+        parameters.GameInstaller = new ParallelGameInstaller(settings.DownloadConcurrency, settings.DownloadConcurrency, 2048, _http);
 
         return new MinecraftLauncher(parameters);
     }
@@ -79,79 +79,79 @@ public sealed partial class MinecraftGameService
     public static MinecraftPath CreateGamePath(LauncherSettings settings)
     {
         // CmlLib exposes mutable path segments. Assign all settled values before returning.
-        MinecraftPath assets = new(Path.GetFullPath(settings.GameDirectory));
-        if (string.IsNullOrEmpty(settings.RunDirectory)) return assets;
+        MinecraftPath gamePath = new(Path.GetFullPath(settings.GameDirectory));
+        if (string.IsNullOrEmpty(settings.RunDirectory)) return gamePath;
         return new(Path.GetFullPath(settings.RunDirectory))
         {
-            Versions = assets.Versions,
-            Library = assets.Library,
-            Assets = assets.Assets,
-            Runtime = assets.Runtime,
-            Resource = assets.Resource
+            Versions = gamePath.Versions,
+            Library = gamePath.Library,
+            Assets = gamePath.Assets,
+            Runtime = gamePath.Runtime,
+            Resource = gamePath.Resource
         };
     }
 
     public IReadOnlyList<string> GetInstalledVersionIds(LauncherSettings settings)
     {
-        string text = Path.Combine(settings.GameDirectory, "versions");
-        if (!Directory.Exists(text))
+        string versionsDirectory = Path.Combine(settings.GameDirectory, "versions");
+        if (!Directory.Exists(versionsDirectory))
         {
             return Array.Empty<string>();
         }
 
         // Only folders holding a matching "<id>/<id>.json" count as installed; the list is sorted
         // descending, ignoring case.
-        return Directory.EnumerateDirectories(text)
+        return Directory.EnumerateDirectories(versionsDirectory)
             .Select(Path.GetFileName)
-            .Where((string? id) => id is not null && File.Exists(Path.Combine(text, id, id + ".json")))
-            .Select((string? id) => id!)
-            .OrderByDescending((string id) => id, StringComparer.OrdinalIgnoreCase)
+            .Where(id => id is not null && File.Exists(Path.Combine(versionsDirectory, id, id + ".json")))
+            .Select(id => id!)
+            .OrderByDescending(id => id, StringComparer.OrdinalIgnoreCase)
             .ToArray();
     }
 
     public IReadOnlyList<GameInstance> GetInstalledInstances(LauncherSettings settings)
     {
-        System.Collections.Generic.List<GameInstance> res = new();
-        foreach (System.String id in GetInstalledVersionIds(settings))
+        List<GameInstance> instances = new();
+        foreach (string id in GetInstalledVersionIds(settings))
         {
-            System.String dir = System.IO.Path.Combine(settings.GameDirectory, "versions", id);
-            System.Nullable<BririRo.Core.Models.MinecraftVersionType> type = default;
-            System.Nullable<System.Int32> java = default;
-            System.Boolean modded = false;
+            string dir = Path.Combine(settings.GameDirectory, "versions", id);
+            MinecraftVersionType? type = default;
+            int? java = default;
+            bool modded = false;
             try
             {
                 using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, id + ".json")));
                 // A version counts as modded if it inherits from another or its ID mentions fabric
                 // or forge.
                 modded = doc.RootElement.TryGetProperty("inheritsFrom", out _)
-                         || id.Contains("fabric", System.StringComparison.OrdinalIgnoreCase)
-                         || id.Contains("forge", System.StringComparison.OrdinalIgnoreCase);
+                         || id.Contains("fabric", StringComparison.OrdinalIgnoreCase)
+                         || id.Contains("forge", StringComparison.OrdinalIgnoreCase);
                 if (doc.RootElement.TryGetProperty("type", out var t))
-                    type = (t.GetString()) switch
+                    type = t.GetString() switch
                     {
-                        "release" => BririRo.Core.Models.MinecraftVersionType.Release,
-                        "snapshot" => BririRo.Core.Models.MinecraftVersionType.Snapshot,
-                        "old_beta" => BririRo.Core.Models.MinecraftVersionType.OldBeta,
-                        "old_alpha" => BririRo.Core.Models.MinecraftVersionType.OldAlpha,
+                        "release" => MinecraftVersionType.Release,
+                        "snapshot" => MinecraftVersionType.Snapshot,
+                        "old_beta" => MinecraftVersionType.OldBeta,
+                        "old_alpha" => MinecraftVersionType.OldAlpha,
                         _ => null
                     };
                 if (doc.RootElement.TryGetProperty("javaVersion", out var jv)
                     && jv.TryGetProperty("majorVersion", out var mv) && mv.TryGetInt32(out var major))
                     java = major;
             }
-            catch (System.Exception ex) when (ex is System.IO.IOException or System.Text.Json.JsonException or System.InvalidOperationException or System.UnauthorizedAccessException)
+            catch (Exception ex) when (ex is IOException or JsonException or InvalidOperationException or UnauthorizedAccessException)
             {
                 // Damaged metadata still appears as a normal instance computed from its ID.
                 _logger.LogWarning(ex, "Could not read local metadata for {Version}", id);
             }
-            res.Add(new GameInstance(id, id, dir, id, type, java, modded));
+            instances.Add(new GameInstance(id, id, dir, id, type, java, modded));
         }
-        return res;
+        return instances;
     }
 
     public void DeleteVersionFiles(LauncherSettings settings, string versionId)
     {
-        if (IsGameRunning) throw new System.InvalidOperationException("请先关闭 Minecraft 再删除版本。");
+        if (IsGameRunning) throw new InvalidOperationException("请先关闭 Minecraft 再删除版本。");
         SafePaths.NoLinks(settings.GameDirectory);
         // The lock file is held with FileShare.None for the whole delete, so an install or launch
         // on the same game directory fails to open it instead of racing this delete.
@@ -162,11 +162,11 @@ public sealed partial class MinecraftGameService
         // The resolved folder must sit directly under versions, so IDs like "a/b" or "..\x" are
         // rejected even after GetFullPath normalises them.
         if (string.IsNullOrWhiteSpace(versionId) || versionId is "." or ".." || versionId.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0
-            || !string.Equals(Path.GetDirectoryName(folder), root, System.StringComparison.OrdinalIgnoreCase))
-            throw new System.ArgumentException("游戏版本编号无效。", nameof(versionId));
+            || !string.Equals(Path.GetDirectoryName(folder), root, StringComparison.OrdinalIgnoreCase))
+            throw new ArgumentException("游戏版本编号无效。", nameof(versionId));
         if (Directory.Exists(settings.GameDirectory) && (File.GetAttributes(settings.GameDirectory) & FileAttributes.ReparsePoint) != 0
             || Directory.Exists(root) && (File.GetAttributes(root) & FileAttributes.ReparsePoint) != 0)
-            throw new System.IO.IOException("游戏目录包含链接，已停止删除以保护其他文件。");
+            throw new IOException("游戏目录包含链接，已停止删除以保护其他文件。");
         if (!Directory.Exists(folder)) return;
         // A version another installed version inheritsFrom cannot be deleted. Unparseable metadata
         // is skipped; files over 4 MiB are not read at all.
@@ -177,10 +177,10 @@ public sealed partial class MinecraftGameService
                 string jsonFile = SafePaths.Under(settings.GameDirectory, $"versions/{other}/{other}.json");
                 if (new FileInfo(jsonFile).Length > 4 * 1024 * 1024) continue;
                 using JsonDocument doc = JsonDocument.Parse(File.ReadAllBytes(jsonFile));
-                if (doc.RootElement.TryGetProperty("inheritsFrom", out var parent) && string.Equals(parent.GetString(), versionId, System.StringComparison.OrdinalIgnoreCase))
-                    throw new System.InvalidOperationException($"{other} 依赖此版本。请先移除其客户端定义；存档与配置会保留。");
+                if (doc.RootElement.TryGetProperty("inheritsFrom", out var parent) && string.Equals(parent.GetString(), versionId, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidOperationException($"{other} 依赖此版本。请先移除其客户端定义；存档与配置会保留。");
             }
-            catch (System.Text.Json.JsonException) { }
+            catch (JsonException) { }
         }
         // Each path is checked for links right before its delete so removal cannot follow a link
         // outside the game directory.
@@ -203,7 +203,7 @@ public sealed partial class MinecraftGameService
         using var contentLock = new FileStream(Path.Combine(settings.GameDirectory, ".bririro-content.lock"),
             FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         if (string.IsNullOrWhiteSpace(versionId) || versionId.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || versionId.Contains(".."))
-            throw new System.ArgumentException("游戏版本编号无效。", nameof(versionId));
+            throw new ArgumentException("游戏版本编号无效。", nameof(versionId));
         MinecraftLauncher launcher = CreateLauncher(settings);
         Stopwatch timer = Stopwatch.StartNew();
         long lastBytes = 0, totalBytes = 0;
@@ -272,8 +272,8 @@ public sealed partial class MinecraftGameService
                         {
                             // Server preset failures are logged and do not fail an install whose
                             // files are already in place.
-                            var presetRes = await ServerListPreset.EnsureAsync(settings.GameDirectory, token);
-                            LastServerPresetStatus = presetRes == ServerPresetResult.Added
+                            var presetResult = await ServerListPreset.EnsureAsync(settings.GameDirectory, token);
+                            LastServerPresetStatus = presetResult == ServerPresetResult.Added
                                 ? "Harbor 服务器已加入多人列表。"
                                 : "Harbor 服务器已在多人列表中。";
                         }
@@ -297,7 +297,6 @@ public sealed partial class MinecraftGameService
                     if (_mirror is not null) _mirror.PreferMirror = false; // next attempt uses official source (fallback)
                     progress?.Report(new GameInstallStatus($"下载失败，正在重试 {attempt}/3；改用官方源", completed, total, lastBytes, totalBytes, 0));
                     await Task.Delay(TimeSpan.FromSeconds(attempt * 2), token);
-                    continue;
                 }
             }
         }
@@ -320,10 +319,10 @@ public sealed partial class MinecraftGameService
         {
             // javaw.exe is swapped for java.exe in the same folder when present, to read its
             // -version output from the console binary.
-            if (System.IO.Path.GetFileName(path).Equals("javaw.exe", System.StringComparison.OrdinalIgnoreCase))
+            if (Path.GetFileName(path).Equals("javaw.exe", StringComparison.OrdinalIgnoreCase))
             {
-                string console = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(path) ?? "", "java.exe");
-                if (System.IO.File.Exists(console)) path = console;
+                string console = Path.Combine(Path.GetDirectoryName(path) ?? "", "java.exe");
+                if (File.Exists(console)) path = console;
             }
             ProcessStartInfo info = new(path, "-version") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
             using Process? process = Process.Start(info);
@@ -363,7 +362,7 @@ public sealed partial class MinecraftGameService
             FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         // When the run directory differs from the game directory it is locked too; when they
         // match, a second open of the same lock file would fail, so none is taken.
-        using var runLock = string.Equals(runDir, Path.GetFullPath(settings.GameDirectory), System.StringComparison.OrdinalIgnoreCase)
+        using var runLock = string.Equals(runDir, Path.GetFullPath(settings.GameDirectory), StringComparison.OrdinalIgnoreCase)
             ? null
             : new FileStream(Path.Combine(runDir, ".bririro-content.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         status?.Report("检测 Java");
