@@ -70,7 +70,7 @@ public sealed class AppServices : IDisposable
         // Five minutes covers large library and asset files; the mirror probe inside the handler
         // has its own shorter limit.
         var http = new HttpClient(handler) { Timeout = TimeSpan.FromMinutes(5) };
-        http.DefaultRequestHeaders.UserAgent.ParseAdd("BririRo/1.19.0");
+        http.DefaultRequestHeaders.UserAgent.ParseAdd($"BririRo/{ProductVersion.Version}");
         var game = new MinecraftGameService(http, logger, handler);
         settings.ChooseDiagnosticArchive = desktop.ChooseDiagnosticArchive;
         settings.CreateDiagnosticArchive = (destination, includeLogs, token) =>
@@ -119,7 +119,7 @@ public sealed class AppServices : IDisposable
         // Content and update downloads can run long, so this client allows twenty minutes against
         // six seconds for community calls.
         var contentHttp = new HttpClient(contentHandler, disposeHandler: true) { Timeout = TimeSpan.FromMinutes(20) };
-        contentHttp.DefaultRequestHeaders.UserAgent.ParseAdd("TORSAVEXLauncher/1.19.0 (+https://www.launcher.example)");
+        contentHttp.DefaultRequestHeaders.UserAgent.ParseAdd($"TORSAVEXLauncher/{ProductVersion.Version} (+https://www.launcher.example)");
 
         var contentService = new ModrinthService(contentHttp);
         var content = new ContentBrowserViewModel(
@@ -215,7 +215,7 @@ public sealed class AppServices : IDisposable
         });
         nav.Register(PageId.Accounts, () => new AccountsViewModel(session, desktop));
         nav.Register(PageId.Settings, () => settings);
-        logger.LogInformation("Palindrome Launcher 1.19.0 started.");
+        logger.LogInformation($"Palindrome Launcher {ProductVersion.Version} started.");
         if (result.Warning is not null)
         {
             logger.LogWarning("{Warning}", result.Warning);

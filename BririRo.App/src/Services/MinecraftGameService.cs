@@ -377,7 +377,7 @@ public sealed partial class MinecraftGameService
             ScreenWidth = settings.WindowWidth,
             ScreenHeight = settings.WindowHeight,
             GameLauncherName = "BririRo",
-            GameLauncherVersion = "1.19.0",
+            GameLauncherVersion = ProductVersion.Version,
         };
         if (joinCommunity) { option.ServerIp = TorsavexCommunityService.Address; option.ServerPort = 25565; }
         if (!string.IsNullOrWhiteSpace(settings.JvmArguments))
