@@ -26,12 +26,12 @@ public sealed class LocalContentRecovery(MinecraftGameService game) {
     private static RemovedContentFile Read(string directory, string? id) {
         string record = SafePaths.Under(directory, "entry.json");
         // Records are capped at 16 KiB so a planted large file is rejected before parsing.
-        if(new FileInfo(record).Length > 16 * 1024) throw new System.IO.InvalidDataException("移出记录过大。");
+        if(new FileInfo(record).Length > 16 * 1024) throw new InvalidDataException("移出记录过大。");
         RemovedContentFile entry = UpdateJson.Read<RemovedContentFile>(record);
-        if(entry.SchemaVersion != 1 || id != null && entry.VersionId != id || string.IsNullOrEmpty(entry.VersionId) || entry.VersionId.Length > 120 || entry.EntryId != Path.GetFileName(directory) || !Guid.TryParseExact(entry.EntryId, "N", out _) || entry.Kind is not ("mod" or "shader" or "resourcepack") || entry.Length < 0 || string.IsNullOrWhiteSpace(entry.Filename) || entry.Filename != Path.GetFileName(entry.Filename) || entry.Filename.Contains('/') || entry.Filename.Contains('\\') || entry.Filename.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || !Regex.IsMatch(entry.Sha256 ?? "", "^[A-Fa-f0-9]{64}$")) throw new System.IO.InvalidDataException("移出记录无效或不属于当前实例。");
+        if(entry.SchemaVersion != 1 || id != null && entry.VersionId != id || string.IsNullOrEmpty(entry.VersionId) || entry.VersionId.Length > 120 || entry.EntryId != Path.GetFileName(directory) || !Guid.TryParseExact(entry.EntryId, "N", out _) || entry.Kind is not ("mod" or "shader" or "resourcepack") || entry.Length < 0 || string.IsNullOrWhiteSpace(entry.Filename) || entry.Filename != Path.GetFileName(entry.Filename) || entry.Filename.Contains('/') || entry.Filename.Contains('\\') || entry.Filename.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || !Regex.IsMatch(entry.Sha256 ?? "", "^[A-Fa-f0-9]{64}$")) throw new InvalidDataException("移出记录无效或不属于当前实例。");
         string extension = entry.Kind == "mod" ? ".jar" : ".zip";
         // Disabled files keep their kind, so "x.jar.disabled" is accepted for a mod.
-        if(!entry.Filename.EndsWith(extension, StringComparison.OrdinalIgnoreCase) && !entry.Filename.EndsWith(extension + ".disabled", StringComparison.OrdinalIgnoreCase)) throw new System.IO.InvalidDataException("记录中的文件类型无效。");
+        if(!entry.Filename.EndsWith(extension, StringComparison.OrdinalIgnoreCase) && !entry.Filename.EndsWith(extension + ".disabled", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("记录中的文件类型无效。");
         return entry;
     }
 
@@ -47,7 +47,7 @@ public sealed class LocalContentRecovery(MinecraftGameService game) {
                 RemovedContentFile entry = Read(directory, null);
                 if(entry.VersionId == id) list.Add(entry);
             }
-            catch(Exception ex) when(ex is IOException or UnauthorizedAccessException or System.IO.InvalidDataException or System.Text.Json.JsonException) { unreadable?.Invoke(); }
+            catch(Exception ex) when(ex is IOException or UnauthorizedAccessException or InvalidDataException or System.Text.Json.JsonException) { unreadable?.Invoke(); }
         }
         return list.OrderByDescending(x => x.RemovedUtc).ToArray();
     }
@@ -64,18 +64,18 @@ public sealed class LocalContentRecovery(MinecraftGameService game) {
         LocalContentFile? actual = new LocalContentManager(game).List(settings, id, selected.Kind).FirstOrDefault(x => x.Filename == selected.Filename);
         // The selection must still match what is on disk now, by directory, length and write time,
         // or the move is refused.
-        if(actual == null || selected.VersionId != id || selected.Directory != actual.Directory || selected.Length != actual.Length || selected.ModifiedUtc != actual.ModifiedUtc) throw new System.IO.IOException("文件已变化或不属于当前实例，请刷新列表。");
+        if(actual == null || selected.VersionId != id || selected.Directory != actual.Directory || selected.Length != actual.Length || selected.ModifiedUtc != actual.ModifiedUtc) throw new IOException("文件已变化或不属于当前实例，请刷新列表。");
         string trash = Trash(run); Directory.CreateDirectory(trash);
-        if(Directory.EnumerateDirectories(trash).Take(500).Count() >= 500) throw new System.IO.IOException("可恢复列表已达 500 项，请先打开移出目录整理。");
+        if(Directory.EnumerateDirectories(trash).Take(500).Count() >= 500) throw new IOException("可恢复列表已达 500 项，请先打开移出目录整理。");
         string source = SafePaths.Under(actual.Directory, actual.Filename), entryId = Guid.NewGuid().ToString("N"), directory = SafePaths.Under(trash, entryId);
-        if(Directory.Exists(directory)) throw new System.IO.IOException("移出目录冲突，请重试。");
+        if(Directory.Exists(directory)) throw new IOException("移出目录冲突，请重试。");
         Directory.CreateDirectory(directory);
         string payload = SafePaths.Under(directory, "payload"), record = SafePaths.Under(directory, "entry.json");
         try {
             await using var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 65536, true);
             // Checked again after opening, because the file can change between listing and
             // opening.
-            if(input.Length != selected.Length || File.GetLastWriteTimeUtc(source) != selected.ModifiedUtc) throw new System.IO.IOException("文件已变化，请刷新。");
+            if(input.Length != selected.Length || File.GetLastWriteTimeUtc(source) != selected.ModifiedUtc) throw new IOException("文件已变化，请刷新。");
             string hash = Convert.ToHexString(await SHA256.HashDataAsync(input, token));
             var entry = new RemovedContentFile(1, entryId, id, actual.Filename, actual.Kind, input.Length, hash, DateTimeOffset.UtcNow);
             token.ThrowIfCancellationRequested();
@@ -99,18 +99,18 @@ public sealed class LocalContentRecovery(MinecraftGameService game) {
         string run = Run(settings, id);
         using var root = new FileStream(SafePaths.Under(settings.GameDirectory, ".bririro-content.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         using var scoped = string.Equals(run, Path.GetFullPath(settings.GameDirectory), StringComparison.OrdinalIgnoreCase) ? null : new FileStream(SafePaths.Under(run, ".bririro-content.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-        if(!Guid.TryParseExact(removed.EntryId, "N", out _)) throw new System.IO.InvalidDataException("移出记录无效或不属于当前实例。");
+        if(!Guid.TryParseExact(removed.EntryId, "N", out _)) throw new InvalidDataException("移出记录无效或不属于当前实例。");
         string directory = SafePaths.Under(Trash(run), removed.EntryId);
         SafePaths.NoLinks(directory);
-        if(!Directory.Exists(directory)) throw new System.IO.IOException("移出记录已不存在，请刷新列表。");
+        if(!Directory.Exists(directory)) throw new IOException("移出记录已不存在，请刷新列表。");
         RemovedContentFile entry = Read(directory, id);
-        if(entry != removed) throw new System.IO.IOException("移出记录已变化，请刷新列表。");
+        if(entry != removed) throw new IOException("移出记录已变化，请刷新列表。");
         string payload = SafePaths.Under(directory, "payload"), record = SafePaths.Under(directory, "entry.json");
         string folder = SafePaths.Under(run, ModrinthService.Folder(entry.Kind)), target = SafePaths.Under(folder, entry.Filename);
         // The payload stays open (sharing only read and delete) from its hash check until the move.
         await using var input = new FileStream(payload, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 65536, true);
-        if(input.Length != entry.Length || !Convert.ToHexString(await SHA256.HashDataAsync(input, token)).Equals(entry.Sha256, StringComparison.OrdinalIgnoreCase)) throw new System.IO.InvalidDataException("移出目录中的文件已变化，未恢复。");
-        if(File.Exists(target) || Directory.Exists(target)) throw new System.IO.IOException("目标位置已有同名文件，不覆盖。");
+        if(input.Length != entry.Length || !Convert.ToHexString(await SHA256.HashDataAsync(input, token)).Equals(entry.Sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("移出目录中的文件已变化，未恢复。");
+        if(File.Exists(target) || Directory.Exists(target)) throw new IOException("目标位置已有同名文件，不覆盖。");
         // 恢复为启用状态前拦截重复模组 ID。
         if(entry.Kind == "mod" && !entry.Filename.EndsWith(".disabled", StringComparison.OrdinalIgnoreCase) && Directory.Exists(folder)) LocalContentManager.RefuseDuplicateModIds(payload, folder);
         token.ThrowIfCancellationRequested();
