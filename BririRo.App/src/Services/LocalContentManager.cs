@@ -51,11 +51,11 @@ public sealed class LocalContentManager
         if (file.Filename != Path.GetFileName(file.Filename) || file.Filename.Contains('/') || file.Filename.Contains('\\') || !Allowed(file.Filename, file.Kind)) throw new InvalidDataException("内容文件名无效。");
         var folder = Folder(settings, versionId, file.Kind);
         if (versionId != file.VersionId || !folder.Equals(file.Directory, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("文件不属于当前实例，请重新选择。");
-        var direct = Path.GetFullPath(settings.GameDirectory); var configured = Path.GetFullPath(settings.RunDirectory ?? settings.GameDirectory);
+        var gameDirectory = Path.GetFullPath(settings.GameDirectory); var runDirectory = Path.GetFullPath(settings.RunDirectory ?? settings.GameDirectory);
         // Exclusive lock files are placed in the game directory and, when it differs, in the run
         // directory. These block concurrent edits to either location until the rename finishes.
-        using var runFence = new FileStream(SafePaths.Under(settings.GameDirectory, ".bririro-content.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-        using var editorFence = configured.Equals(direct, StringComparison.OrdinalIgnoreCase) ? null : new FileStream(SafePaths.Under(configured, ".bririro-content.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        using var rootLock = new FileStream(SafePaths.Under(settings.GameDirectory, ".bririro-content.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        using var runLock = runDirectory.Equals(gameDirectory, StringComparison.OrdinalIgnoreCase) ? null : new FileStream(SafePaths.Under(runDirectory, ".bririro-content.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         var path = SafePaths.Under(folder, file.Filename); var info = new FileInfo(path);
         // Size and timestamp must still match the listed entry, otherwise a file replaced after
         // listing would be renamed.
