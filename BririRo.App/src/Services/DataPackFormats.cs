@@ -71,13 +71,13 @@ internal static class DataPackFormats
     /// Reads pack_format and optional supported_formats. Returns (format, min, max) and requires
     /// min &lt;= format &lt;= max.
     /// </summary>
-    private static (int DataVersion, int Minimum, int Maximum) Legacy(JsonElement pack)
+    private static (int Format, int Minimum, int Maximum) Legacy(JsonElement pack)
     {
-        if (!pack.TryGetProperty("pack_format", out JsonElement revision))
+        if (!pack.TryGetProperty("pack_format", out JsonElement packFormat))
         {
             throw new InvalidDataException("面向旧游戏版本的数据包缺少 pack_format。");
         }
-        int format = Integer(revision, "pack_format", 1);
+        int format = Integer(packFormat, "pack_format", 1);
         if (!pack.TryGetProperty("supported_formats", out JsonElement supported))
         {
             // Without supported_formats, the pack supports exactly its own pack_format.
@@ -112,7 +112,7 @@ internal static class DataPackFormats
         if (!hasMinimum && !hasMaximum)
         {
             var legacy = Legacy(pack);
-            return new DataPackFormatDeclaration(legacy.DataVersion, legacy.Minimum, legacy.Maximum, null);
+            return new DataPackFormatDeclaration(legacy.Format, legacy.Minimum, legacy.Maximum, null);
         }
         if (!hasMinimum || !hasMaximum) throw new InvalidDataException("新格式数据包必须同时声明 min_format 和 max_format。");
         PackFormatVersion minimum = Bound(minValue, false), maximum = Bound(maxValue, true);
@@ -122,15 +122,15 @@ internal static class DataPackFormats
         {
             if (!pack.TryGetProperty("supported_formats", out _)) throw new InvalidDataException("兼容旧游戏的数据包仍须声明 supported_formats 与 pack_format。");
             var legacy = Legacy(pack);
-            return new DataPackFormatDeclaration(legacy.DataVersion, legacy.Minimum, legacy.Maximum, range);
+            return new DataPackFormatDeclaration(legacy.Format, legacy.Minimum, legacy.Maximum, range);
         }
         if (pack.TryGetProperty("supported_formats", out _)) throw new InvalidDataException("仅面向数据包格式 82 及以后的包不能包含 supported_formats。");
-        if (pack.TryGetProperty("pack_format", out JsonElement revision))
+        if (pack.TryGetProperty("pack_format", out JsonElement packFormat))
         {
-            int format = Integer(revision, "pack_format", 1);
+            int format = Integer(packFormat, "pack_format", 1);
             if (format < minimum.Major || format > maximum.Major) throw new InvalidDataException("可选 pack_format 与声明范围不符。");
         }
-        // A modern-only pack has DataVersion 0. RequireCompatible rejects Format <= 0 on pre-82
+        // A modern-only pack has format 0. RequireCompatible rejects Format <= 0 on pre-82
         // clients, so such packs only match clients at 82 or later.
         return new DataPackFormatDeclaration(0, minimum.Major, maximum.Major, range);
     }

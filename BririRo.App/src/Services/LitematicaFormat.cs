@@ -7,17 +7,17 @@ using BririRo.Update;
 
 namespace BririRo.App.Services;
 
-/// <summary>严格结构方案：逐项验证 Litematic 蓝图，并定位官方使用的蓝图目录。</summary>
+/// <summary>逐项验证 Litematic 蓝图，并定位官方使用的蓝图目录。</summary>
 internal static class LitematicaFormat
 {
     /// <summary>按 Litematica 规范验证 v6/v7 完整结构，拒绝会被模组忽略或造成不稳定的文件。</summary>
     public static SchematicPlan Validate(NbtCompound root, string path, string filename, string hash, long bytes, CancellationToken token)
     {
         var version = root["Version"] as NbtInt;
-        var data = root["MinecraftDataVersion"] as NbtInt;
-        if (version is not { Value: 6 or 7 } || data is not { Value: > 0 } || root["Metadata"] is not NbtCompound) throw new InvalidDataException("需要带 MinecraftDataVersion 的 Litematica v6/v7 蓝图。");
+        var dataVersion = root["MinecraftDataVersion"] as NbtInt;
+        if (version is not { Value: 6 or 7 } || dataVersion is not { Value: > 0 } || root["Metadata"] is not NbtCompound) throw new InvalidDataException("需要带 MinecraftDataVersion 的 Litematica v6/v7 蓝图。");
         // SubVersion is optional, but when present it must be an int from 0 to 1.
-        if (root["SubVersion"] is not null && (root["SubVersion"] as NbtInt is not { Value: >= 0 and <= 1 })) throw new InvalidDataException("Litematica 子版本暂不支持。");
+        if (root["SubVersion"] is not null && root["SubVersion"] as NbtInt is not { Value: >= 0 and <= 1 }) throw new InvalidDataException("Litematica 子版本暂不支持。");
         if (root["Regions"] is not NbtCompound regions || regions.Count is < 1 or > 1024) throw new InvalidDataException("Litematica 区域数量必须在 1–1024 之间。");
         long total = 0;
         long[] minimum = [long.MaxValue, long.MaxValue, long.MaxValue], maximum = [long.MinValue, long.MinValue, long.MinValue];
@@ -70,9 +70,9 @@ internal static class LitematicaFormat
         }
         // The span on each axis is taken from the union of all regions, inclusive. For example, a
         // min of -2 and a max of 5 give a span of 8.
-        var useful = minimum.Select((value, i) => maximum[i] - value + 1).ToArray();
-        if (useful.Any(x => x > int.MaxValue)) throw new InvalidDataException("Litematica 多区域跨度过大。");
-        return new SchematicPlan(path, filename, hash, bytes, data.Value, (int)useful[0], (int)useful[1], (int)useful[2], "litematica", version.Value, regions.Count);
+        var spans = minimum.Select((value, i) => maximum[i] - value + 1).ToArray();
+        if (spans.Any(x => x > int.MaxValue)) throw new InvalidDataException("Litematica 多区域跨度过大。");
+        return new SchematicPlan(path, filename, hash, bytes, dataVersion.Value, (int)spans[0], (int)spans[1], (int)spans[2], "litematica", version.Value, regions.Count);
     }
 
     /// <summary>只在实例内已有 Litematica 与 malilib 时返回官方默认蓝图目录。</summary>
@@ -82,11 +82,11 @@ internal static class LitematicaFormat
         // Only the first 500 jars are scanned for mod IDs.
         if (Directory.Exists(modsPath)) foreach (var file in Directory.EnumerateFiles(modsPath, "*.jar").Take(500)) foreach (var id in ModrinthService.ReadModIds(file)) mods.Add(id);
         if (!mods.Contains("litematica") || !mods.Contains("malilib")) throw new InvalidDataException("当前实例需要 Litematica 和 malilib。请从下载中心安装兼容版本后重试。");
-        var probe = SafePaths.Under(instance.GameDirectory, "config/litematica.json");
-        if (File.Exists(probe))
+        var configFile = SafePaths.Under(instance.GameDirectory, "config/litematica.json");
+        if (File.Exists(configFile))
         {
-            if (new FileInfo(probe).Length > 1 << 20) throw new InvalidDataException("Litematica 配置过大，请在模组内管理蓝图目录。");
-            using var doc = JsonDocument.Parse(File.ReadAllBytes(probe), new JsonDocumentOptions { MaxDepth = 24 });
+            if (new FileInfo(configFile).Length > 1 << 20) throw new InvalidDataException("Litematica 配置过大，请在模组内管理蓝图目录。");
+            using var doc = JsonDocument.Parse(File.ReadAllBytes(configFile), new JsonDocumentOptions { MaxDepth = 24 });
             if (doc.RootElement.TryGetProperty("Generic", out var generic))
             {
                 if (generic.ValueKind != JsonValueKind.Object) throw new InvalidDataException("Litematica Generic 配置无效。");
