@@ -37,22 +37,22 @@ public sealed class TorsavexCommunityService(HttpClient http, Func<CancellationT
             // The fallback probe gets the caller's token, not the linked six-second one, because
             // that budget may already be spent by the three reads; ReadGameAsync sets its own
             // six-second limit.
-            var g = ping.Result ?? await (gameProbe is null ? ReadGameAsync(token) : gameProbe(token));
+            var gameStatus = ping.Result ?? await (gameProbe is null ? ReadGameAsync(token) : gameProbe(token));
             bool? reachable = null;
             int? online = null, max = null;
             var version = "版本未公开";
-            if (g is { } gg) {
-                if (gg.TryGetProperty("online", out var o) && o.ValueKind is JsonValueKind.True or JsonValueKind.False) reachable = o.GetBoolean();
-                online = Count(gg, "players"); max = Count(gg, "max");
-                if (gg.TryGetProperty("version", out var v) && v.ValueKind == JsonValueKind.String) version = Text(v, 80);
+            if (gameStatus is { } game) {
+                if (game.TryGetProperty("online", out var o) && o.ValueKind is JsonValueKind.True or JsonValueKind.False) reachable = o.GetBoolean();
+                online = Count(game, "players"); max = Count(game, "max");
+                if (game.TryGetProperty("version", out var v) && v.ValueKind == JsonValueKind.String) version = Text(v, 80);
             }
             // A null result means the endpoint failed, shown differently from a reachable endpoint
             // with no usable text.
-            var ann = announcementTask.Result is null ? "公告暂不可用，可在官网查看。" : "暂无公开公告。";
-            var slug = "";
-            if (announcementTask.Result is { } annRoot && annRoot.TryGetProperty("announcement", out var anon) && anon.ValueKind == JsonValueKind.Object) {
-                if (anon.TryGetProperty("text", out var txt) && txt.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(txt.GetString())) ann = Text(txt, 240);
-                if (anon.TryGetProperty("updated_at", out var ut) && ut.ValueKind == JsonValueKind.String) slug = Text(ut, 40);
+            var announcementText = announcementTask.Result is null ? "公告暂不可用，可在官网查看。" : "暂无公开公告。";
+            var announcementDate = "";
+            if (announcementTask.Result is { } annRoot && annRoot.TryGetProperty("announcement", out var announcement) && announcement.ValueKind == JsonValueKind.Object) {
+                if (announcement.TryGetProperty("text", out var txt) && txt.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(txt.GetString())) announcementText = Text(txt, 240);
+                if (announcement.TryGetProperty("updated_at", out var ut) && ut.ValueKind == JsonValueKind.String) announcementDate = Text(ut, 40);
             }
             bool? maintenance = null;
             var message = "";
@@ -61,8 +61,7 @@ public sealed class TorsavexCommunityService(HttpClient http, Func<CancellationT
                 if (svc.TryGetProperty("message", out var mt) && mt.ValueKind == JsonValueKind.String) message = Text(mt, 240);
             }
             token.ThrowIfCancellationRequested();
-            var snapshot = _cached = new CommunitySnapshot(reachable, online, max, version, ann, slug, DateTimeOffset.UtcNow) { Maintenance = maintenance, MaintenanceMessage = message };
-            return snapshot;
+            return _cached = new CommunitySnapshot(reachable, online, max, version, announcementText, announcementDate, DateTimeOffset.UtcNow) { Maintenance = maintenance, MaintenanceMessage = message };
         } finally { _gate.Release(); }
     }
 
@@ -99,9 +98,9 @@ public sealed class TorsavexCommunityService(HttpClient http, Func<CancellationT
         cancel.CancelAfter(TimeSpan.FromSeconds(6));
         try {
             using var tcp = new TcpClient();
-            await tcp.ConnectAsync("community.example", 25565, cancel.Token);
+            await tcp.ConnectAsync(Address, 25565, cancel.Token);
             await using var stream = tcp.GetStream();
-            const string host = "community.example";
+            const string host = Address;
             var hostLen = Encoding.UTF8.GetByteCount(host);
             // Handshake body: packet id 0, protocol version, host length and bytes, big-endian
             // port, then next state 1 for status.
