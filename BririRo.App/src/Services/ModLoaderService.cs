@@ -133,8 +133,8 @@ public sealed class ModLoaderService(HttpClient http, MinecraftGameService game)
                     var directory = Path.GetDirectoryName(java.Java)!;
                     // Uses java.exe beside the resolved runtime when present, otherwise the
                     // resolved path as given.
-                    var javaw = Path.Combine(directory, "java.exe");
-                    var javaPath = File.Exists(javaw) ? javaw : java.Java;
+                    var console = Path.Combine(directory, "java.exe");
+                    var javaPath = File.Exists(console) ? console : java.Java;
                     // Installers can emit frequent lines; forward only compact updates.
                     long lastOutput = 0;
                     var output = new Progress<string>(line =>
@@ -147,7 +147,7 @@ public sealed class ModLoaderService(HttpClient http, MinecraftGameService game)
                             Interlocked.CompareExchange(ref lastOutput, current, previous) == previous)
                             status?.Report("安装器：" + line[..Math.Min(line.Length, 180)]);
                     });
-                    (MinecraftLauncher launcher, VerifiedLoaderInstaller verified) verified;
+                    (MinecraftLauncher launcher, VerifiedLoaderInstaller guard) verified;
                     if (kind == "forge")
                     {
                         var selected = (await new ForgeInstaller(launcher, requests).GetForgeVersions(minecraft))
@@ -160,7 +160,7 @@ public sealed class ModLoaderService(HttpClient http, MinecraftGameService game)
                                 SkipIfAlreadyInstalled = false, InstallerOutput = output });
                         // Verification is read after the installer has run, so a failed check
                         // throws even though the loader files were already written.
-                        if (!verified.verified.Verified) throw new InvalidDataException("安装器未通过文件验证。");
+                        if (!verified.guard.Verified) throw new InvalidDataException("安装器未通过文件验证。");
                     }
                     else
                     {
@@ -173,7 +173,7 @@ public sealed class ModLoaderService(HttpClient http, MinecraftGameService game)
                         installed = await new NeoForgeInstaller(verified.launcher).Install(selected,
                             new NeoForgeInstallOptions { JavaPath = javaPath, CancellationToken = token,
                                 SkipIfAlreadyInstalled = false, InstallerOutput = output });
-                        if (!verified.verified.Verified) throw new InvalidDataException("安装器未通过文件验证。");
+                        if (!verified.guard.Verified) throw new InvalidDataException("安装器未通过文件验证。");
                     }
                 }
                 token.ThrowIfCancellationRequested();
@@ -193,7 +193,7 @@ public sealed class ModLoaderService(HttpClient http, MinecraftGameService game)
         finally { IsInstalling = false; _gate.Release(); }
     }
 
-    private async Task<(MinecraftLauncher launcher, VerifiedLoaderInstaller verified)> GuardInstallerAsync(
+    private async Task<(MinecraftLauncher launcher, VerifiedLoaderInstaller guard)> GuardInstallerAsync(
         MinecraftLauncherParameters parameters, string root, string url, string? hashHint,
         CancellationToken token)
     {

@@ -33,10 +33,10 @@ public sealed class MrpackImportService
         ".exe", ".dll", ".bat", ".cmd", ".ps1", ".vbs", ".msi", ".msix", ".com", ".scr",
         ".lnk", ".url", ".reg", ".sh"
     };
-    private readonly HttpClient rz;
-    private readonly MinecraftGameService sa;
+    private readonly HttpClient _http;
+    private readonly MinecraftGameService _game;
     private readonly SemaphoreSlim _gate = new SemaphoreSlim(1, 1);
-    public MrpackImportService(HttpClient http, MinecraftGameService game) { rz = http; sa = game; }
+    public MrpackImportService(HttpClient http, MinecraftGameService game) { _http = http; _game = game; }
     public bool IsInstalling { get; private set; }
 
     public static string ValidatePath(string path, bool gameFile = true)
@@ -61,12 +61,12 @@ public sealed class MrpackImportService
 
     public static MrpackPlan Inspect(string file)
     {
-        SafePaths.NoLinks(file); using var zip = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
-        if (zip.Length > 512L * 1024 * 1024) throw new InvalidDataException("整合包归档超过 512 MiB。");
+        SafePaths.NoLinks(file); using var input = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
+        if (input.Length > 512L * 1024 * 1024) throw new InvalidDataException("整合包归档超过 512 MiB。");
         // The hash is taken over the whole stream, so the position must be reset before ZipArchive
         // reads it.
-        string sha = Convert.ToHexString(SHA256.HashData(zip)); zip.Position = 0;
-        using var arch = new ZipArchive(zip, ZipArchiveMode.Read);
+        string sha = Convert.ToHexString(SHA256.HashData(input)); input.Position = 0;
+        using var arch = new ZipArchive(input, ZipArchiveMode.Read);
         // Declared uncompressed sizes are summed up front, capping the total at 2 GiB and entries
         // at 20000 before anything is extracted.
         if (arch.Entries.Count > 20000 || arch.Entries.Sum(x => x.Length) > 2147483648L) throw new InvalidDataException("整合包展开体积或文件数量超限。");
@@ -141,7 +141,7 @@ public sealed class MrpackImportService
 
     public string FindParent(MrpackPlan plan, LauncherSettings settings)
     {
-        foreach (string id in sa.GetInstalledVersionIds(settings))
+        foreach (string id in _game.GetInstalledVersionIds(settings))
         {
             // Other imported packs are skipped, so a pack always inherits from a base install and
             // never from another pack.
@@ -164,7 +164,7 @@ public sealed class MrpackImportService
     {
         // The zero timeout makes a second import fail at once instead of queueing; the gate is
         // released only in the finally below, so every path after a successful wait must reach it.
-        if (sa.IsGameRunning || !await _gate.WaitAsync(0, token)) throw new InvalidOperationException("请先结束游戏或其他整合包任务。");
+        if (_game.IsGameRunning || !await _gate.WaitAsync(0, token)) throw new InvalidOperationException("请先结束游戏或其他整合包任务。");
         IsInstalling = true; string? stage = null;
         try
         {
@@ -209,7 +209,7 @@ public sealed class MrpackImportService
                         long current = downloaded.Values.Sum(); progress?.Report(new($"下载与校验 {file.Path}", current, total, current / Math.Max(watch.Elapsed.TotalSeconds, .001)));
                     }
                     var item = new Progress<UpdateProgress>(p => Report(p.Bytes));
-                    await ModrinthDownload.ToFileAsync(rz, new(file.Url), file.Size, file.Sha512, target, item, fileToken); Report(file.Size);
+                    await ModrinthDownload.ToFileAsync(_http, new(file.Url), file.Size, file.Sha512, target, item, fileToken); Report(file.Size);
                 });
                 using (var input = new FileStream(plan.Archive, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
