@@ -227,7 +227,7 @@ public sealed class MrpackImportService
                             await using var source = raw.Open();
                             await using (var output = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.None, 65536, true))
                             {
-                                var buffer = new byte[65536]; long copied = 0; uint crc = uint.MaxValue; int read;
+                                var buffer = new byte[65536]; long copied = 0; uint crc = ZipIntegrity.Initial; int read;
                                 while ((read = await source.ReadAsync(buffer, token)) != 0)
                                 {
                                     // The declared entry length is an upper bound enforced while

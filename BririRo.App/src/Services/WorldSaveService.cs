@@ -113,7 +113,7 @@ public sealed class WorldSaveService(MinecraftGameService game)
                 await using var content = entry.Open();
                 // The CRC accumulator starts at all ones, and ZipIntegrity.Verify compares the
                 // finished value against the entry's stored CRC.
-                uint crc = uint.MaxValue; long bytes = 0;
+                uint crc = ZipIntegrity.Initial; long bytes = 0;
                 while (await content.ReadAsync(buffer, token) is > 0 and var read)
                 {
                     bytes += read;
@@ -188,7 +188,7 @@ public sealed class WorldSaveService(MinecraftGameService game)
         // The copy goes to a uniquely named partial file in the same directory, then a single
         // move. The finished name therefore never shows a half-written pack.
         var temporary = SafePaths.Under(packs, $".bririro-{Guid.NewGuid():N}.partial");
-        var copied = false;
+        var created = false;
         try
         {
             progress?.Report(new("正在添加已验证的数据包…", 0, plan.Bytes));
@@ -196,7 +196,7 @@ public sealed class WorldSaveService(MinecraftGameService game)
             {
                 // This is set only after CreateNew succeeds, so cleanup never deletes a file this
                 // call did not create.
-                copied = true;
+                created = true;
                 byte[] buffer = new byte[131072]; long prepared = 0; var reportAt = DateTime.UtcNow;
                 for (int read; (read = await source.ReadAsync(buffer, token)) > 0;)
                 {
@@ -227,7 +227,7 @@ public sealed class WorldSaveService(MinecraftGameService game)
         }
         finally
         {
-            if (copied && File.Exists(temporary)) { SafePaths.NoLinks(temporary); File.Delete(temporary); }
+            if (created && File.Exists(temporary)) { SafePaths.NoLinks(temporary); File.Delete(temporary); }
             // The datapacks folder is removed only when this call created it and it is still
             // empty, so a failed first install leaves the world layout as it was.
             if (createdDirectory && Directory.Exists(packs) && !Directory.EnumerateFileSystemEntries(packs).Any()) Directory.Delete(packs);
