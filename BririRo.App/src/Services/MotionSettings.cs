@@ -29,7 +29,7 @@ public static class MotionSettings
         if (root is AnimatedStatusTextBlock status) status.StopMotion();
         // Only the window's root content has its opacity animation cleared and opacity forced to
         // 1, so it never stays faded.
-        if (root is UIElement element && root == ((System.Windows.Controls.ContentControl)Application.Current.MainWindow)?.Content) { element.BeginAnimation(UIElement.OpacityProperty, null); element.Opacity = 1; }
+        if (root is UIElement element && root == Application.Current.MainWindow?.Content) { element.BeginAnimation(UIElement.OpacityProperty, null); element.Opacity = 1; }
         // Recurses through the whole visual tree, stopping every matching control.
         for (var i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(root); i++) StopVisualMotion(System.Windows.Media.VisualTreeHelper.GetChild(root, i));
     }

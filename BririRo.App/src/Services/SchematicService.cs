@@ -128,8 +128,8 @@ public sealed class SchematicService(MinecraftGameService game)
         token.ThrowIfCancellationRequested();
         if (game.IsGameRunning) throw new InvalidOperationException("请先关闭 Minecraft。");
         var instance = ModrinthService.DetectInstance(settings.GameDirectory, versionId, settings.RunDirectory);
-        using var root = new FileStream(SafePaths.Under(settings.GameDirectory, ".bririro-content.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-        using var scoped = instance.GameDirectory.Equals(Path.GetFullPath(settings.GameDirectory), StringComparison.OrdinalIgnoreCase) ? null : new FileStream(SafePaths.Under(instance.GameDirectory, ".bririro-content.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        using var rootLock = new FileStream(SafePaths.Under(settings.GameDirectory, ".bririro-content.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        using var instanceLock = instance.GameDirectory.Equals(Path.GetFullPath(settings.GameDirectory), StringComparison.OrdinalIgnoreCase) ? null : new FileStream(SafePaths.Under(instance.GameDirectory, ".bririro-content.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         var fresh = await InspectAsync(plan.Archive, token);
         if (fresh != plan) throw new IOException("蓝图在预览后发生变化，请重新选择。");
         var jar = SafePaths.Under(settings.GameDirectory, $"versions/{instance.MinecraftVersion}/{instance.MinecraftVersion}.jar");

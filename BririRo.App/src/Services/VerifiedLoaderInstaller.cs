@@ -33,7 +33,7 @@ public sealed class VerifiedLoaderInstaller : IGameInstaller
     {
         RequireOfficial(source);
         // A well-formed hint skips the network fetch entirely.
-        if(hint!=null&&System.Text.RegularExpressions.Regex.IsMatch(hint,"^[A-Fa-f0-9]{40}$"))
+        if(hint!=null&&Regex.IsMatch(hint,"^[A-Fa-f0-9]{40}$"))
             return hint.ToUpperInvariant();
         var sidecar=new Uri(source.AbsoluteUri+".sha1");
         using var response=await http.GetAsync(sidecar,HttpCompletionOption.ResponseHeadersRead,token);
