@@ -166,3 +166,9 @@ public sealed class SchematicService(MinecraftGameService game)
         finally { if (created && File.Exists(temporary)) { SafePaths.NoLinks(temporary); File.Delete(temporary); } }
     }
 }
+
+public sealed record SchematicPlan(string Archive, string Filename, string Sha256, long Bytes, int DataVersion, int Width, int Height, int Length, string Format = "sponge", int FormatVersion = 3, int RegionCount = 1)
+{
+    public string FormatLabel => Format == "litematica" ? $"Litematica v{FormatVersion} · {RegionCount} 个区域" : $"Sponge v{FormatVersion}";
+    public string Label => $"{Filename} · {Width} × {Height} × {Length} · {FormatLabel} / DataVersion {DataVersion}";
+}
