@@ -15,9 +15,9 @@ public sealed record RemovedContentFile(int SchemaVersion, string EntryId, strin
 }
 
 public sealed class LocalContentRecovery(MinecraftGameService game) {
-    private static string Run(LauncherSettings settings, string id) => ModrinthService.DetectInstance(settings.GameDirectory, id, settings.RunDirectory).GameDirectory;
+    private static string RunDirectory(LauncherSettings settings, string id) => ModrinthService.DetectInstance(settings.GameDirectory, id, settings.RunDirectory).GameDirectory;
     private static string Trash(string run) => SafePaths.Under(run, ".bririro-trash");
-    public string GetDirectory(LauncherSettings settings, string id) => Trash(Run(settings, id));
+    public string GetDirectory(LauncherSettings settings, string id) => Trash(RunDirectory(settings, id));
 
     /// <summary>
     /// Validates a record before trusting it: a null id accepts any instance, and the record must
@@ -36,7 +36,7 @@ public sealed class LocalContentRecovery(MinecraftGameService game) {
     }
 
     public RemovedContentFile[] List(LauncherSettings settings, string id, Action? unreadable = null) {
-        string trash = Trash(Run(settings, id));
+        string trash = Trash(RunDirectory(settings, id));
         if(!Directory.Exists(trash)) return [];
         var list = new List<RemovedContentFile>();
         // Only the first 500 directories are scanned, matching the cap enforced when removing.
@@ -55,7 +55,7 @@ public sealed class LocalContentRecovery(MinecraftGameService game) {
     public async Task<RemovedContentFile> RemoveAsync(LauncherSettings settings, string id, LocalContentFile selected, CancellationToken token) {
         token.ThrowIfCancellationRequested();
         if(game.IsGameRunning) throw new InvalidOperationException("请先关闭 Minecraft。");
-        string run = Run(settings, id);
+        string run = RunDirectory(settings, id);
         // The root lock is held for the whole move; a second lock is taken in the instance
         // directory only when it differs from the game directory, since reopening the same file
         // with FileShare.None would fail.
@@ -96,7 +96,7 @@ public sealed class LocalContentRecovery(MinecraftGameService game) {
     public async Task<bool> RestoreAsync(LauncherSettings settings, string id, RemovedContentFile removed, CancellationToken token) {
         token.ThrowIfCancellationRequested();
         if(game.IsGameRunning) throw new InvalidOperationException("请先关闭 Minecraft。");
-        string run = Run(settings, id);
+        string run = RunDirectory(settings, id);
         using var root = new FileStream(SafePaths.Under(settings.GameDirectory, ".bririro-content.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         using var scoped = string.Equals(run, Path.GetFullPath(settings.GameDirectory), StringComparison.OrdinalIgnoreCase) ? null : new FileStream(SafePaths.Under(run, ".bririro-content.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         if(!Guid.TryParseExact(removed.EntryId, "N", out _)) throw new InvalidDataException("移出记录无效或不属于当前实例。");
