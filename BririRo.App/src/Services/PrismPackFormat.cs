@@ -26,8 +26,8 @@ internal static class PrismPackFormat
     private static bool Skip(string path)
     {
         var parts = path.Split('/');
-        // Account and profile files are dropped wherever they appear, and per-world caches only at
-        // the root.
+        // Account and profile files are dropped wherever they appear, and user caches and launcher_
+        // files only at the root.
         return GeneratedFolders.Contains(parts[0])
             || parts.Any(x => x.Equals(".DS_Store", StringComparison.OrdinalIgnoreCase) ||
                 x.Equals("Thumbs.db", StringComparison.OrdinalIgnoreCase) || x is ".git" or ".svn")
