@@ -132,7 +132,7 @@ public sealed class MinecraftLauncher
     // Mojang's runtime for the version, laid out under <Runtime>/<component> so that bin/java(.exe) sits there.
     private async Task<(List<GameFile> Files, List<string> Executables, List<(string Link, string Target)> Links)> RuntimeFilesAsync(string? component, CancellationToken token)
     {
-        var result = (new List<GameFile>(), new List<string>(), new List<(string, string)>());
+        var result = (Files: new List<GameFile>(), Executables: new List<string>(), Links: new List<(string, string)>());
         if (string.IsNullOrEmpty(component)) return result;
         var index = await GetJsonAsync(RuntimeIndex, token);
         string platform = OperatingSystem.IsWindows() ? "windows-x64" : "linux";
@@ -145,10 +145,10 @@ public sealed class MinecraftLauncher
             switch ((string?)entry?["type"])
             {
                 case "directory": Directory.CreateDirectory(path); break;
-                case "link": result.Item3.Add((path, (string)entry!["target"]!)); break;
+                case "link": result.Links.Add((path, (string)entry!["target"]!)); break;
                 case "file":
-                    result.Item1.Add(Download("runtime/" + component + "/" + name, entry!["downloads"]?["raw"], path));
-                    if ((bool?)entry["executable"] == true) result.Item2.Add(path);
+                    result.Files.Add(Download("runtime/" + component + "/" + name, entry!["downloads"]?["raw"], path));
+                    if ((bool?)entry["executable"] == true) result.Executables.Add(path);
                     break;
             }
         }

@@ -44,7 +44,7 @@ namespace CmlLib.Core.Installers
         public async ValueTask Install(IEnumerable<GameFile> files, IProgress<InstallerProgressChangedEventArgs>? fileProgress,
             IProgress<ByteProgress>? byteProgress, CancellationToken cancellationToken)
         {
-            var list = files.Where(f => !string.IsNullOrEmpty(f.Path)).DistinctBy(f => System.IO.Path.GetFullPath(f.Path!)).ToList();
+            var list = files.Where(f => !string.IsNullOrEmpty(f.Path)).DistinctBy(f => Path.GetFullPath(f.Path!)).ToList();
             int done = 0; long totalBytes = 0, doneBytes = 0;
             void Finished(GameFile f) => fileProgress?.Report(new(list.Count, Interlocked.Increment(ref done), f.Name));
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
@@ -98,8 +98,8 @@ namespace CmlLib.Core.Installers
 
         private async Task DownloadAsync(GameFile f, Action<long> progress, CancellationToken token)
         {
-            string path = System.IO.Path.GetFullPath(f.Path!), temp = path + ".download-" + Guid.NewGuid().ToString("N");
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
+            string path = Path.GetFullPath(f.Path!), temp = path + ".download-" + Guid.NewGuid().ToString("N");
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             try
             {
                 using var response = await http.GetAsync(f.Url, HttpCompletionOption.ResponseHeadersRead, token);
