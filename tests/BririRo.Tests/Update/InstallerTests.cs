@@ -13,9 +13,9 @@ public sealed class InstallerTests : IDisposable
     /// <summary>The decision Program makes on --recover.</summary>
     private static void Recover(TransactionalInstaller installer)
     {
-        var jr = installer.ReadJournal();
-        if (jr?.Phase == "AwaitingHealth" && installer.HasHealth(jr)) installer.Commit();
-        else if (jr is not null and not { Phase: "Committed" or "RolledBack" }) installer.Rollback("恢复中断的更新");
+        var journal = installer.ReadJournal();
+        if (journal?.Phase == "AwaitingHealth" && installer.HasHealth(journal)) installer.Commit();
+        else if (journal is not null and not { Phase: "Committed" or "RolledBack" }) installer.Rollback("恢复中断的更新");
     }
 
     [Fact]

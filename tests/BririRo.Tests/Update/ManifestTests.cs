@@ -15,12 +15,12 @@ public sealed class ManifestTests : IDisposable
     [InlineData("signature")]
     [InlineData("expired key")]
     [InlineData("stable prerelease")]
-    [InlineData("no launcher")]
+    [InlineData("no updater")]
     [InlineData("lower build")]
     public void VerifyRefusesEachFault(string fault)
     {
         var files = UpdateKit.NewFiles;
-        if (fault == "no launcher") files.Remove("BririRo.Updater.exe");
+        if (fault == "no updater") files.Remove("BririRo.Updater.exe");
         var (_, manifest) = _kit.Pack(files, version: fault == "stable prerelease" ? "1.20.0-beta.1" : "1.20.0");
         var verifier = new ManifestVerifier(_kit.Trust(fault == "expired key" ? DateTimeOffset.UtcNow.AddMinutes(-1) : null));
         var seen = fault == "lower build" ? new SeenRelease(3001, "1.20.0", manifest.Sha256) : null;

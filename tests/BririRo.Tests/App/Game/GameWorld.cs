@@ -85,7 +85,7 @@ public sealed class GameWorld : IDisposable
         Files[$"/net/fabricmc/fabric-loader/{Fabric}/fabric-loader-{Fabric}.jar"] = loader;
         Files[$"/net/fabricmc/fabric-loader/{Fabric}/fabric-loader-{Fabric}.jar.sha1"] = Encoding.ASCII.GetBytes(Sha1(loader));
         // Mojang's Java runtime index and the runtime's manifest; its bin/java is a stand-in script.
-        byte[] java = Encoding.UTF8.GetBytes(JavaScript($"{javaMajor}.0.8"));
+        byte[] java = Encoding.UTF8.GetBytes(StandInJava($"{javaMajor}.0.8"));
         byte[] runtime = Json(new JsonObject { ["files"] = new JsonObject
         {
             ["bin"] = new JsonObject { ["type"] = "directory" },
@@ -113,8 +113,8 @@ public sealed class GameWorld : IDisposable
     {
         var store = new JsonSettingsStore(DataDirectory);
         SettingsPage = new SettingsViewModel(store, Settings() with { Theme = AppTheme.Light }, new ThemeService(), Desktop, NullLogger.Instance, null);
-        var state = new LauncherStateStore(store.DataDirectory);
-        Session = new LauncherSession(state, await state.LoadAsync(), GameDirectory);
+        var stateStore = new LauncherStateStore(store.DataDirectory);
+        Session = new LauncherSession(stateStore, await stateStore.LoadAsync(), GameDirectory);
         return this;
     }
 
@@ -144,12 +144,12 @@ public sealed class GameWorld : IDisposable
     public string WriteJava(string path, string version, string? record = null, int exit = 0)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, JavaScript(version, record, exit));
+        File.WriteAllText(path, StandInJava(version, record, exit));
         File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         return path;
     }
 
-    private static string JavaScript(string version, string? record = null, int exit = 0) => "#!/bin/sh\n" +
+    private static string StandInJava(string version, string? record = null, int exit = 0) => "#!/bin/sh\n" +
         $"if [ \"$1\" = \"-version\" ]; then echo 'openjdk version \"{version}\" 2021-10-19' >&2; exit 0; fi\n" +
         (record is null ? "" : $"printf '%s\\n' \"$@\" > '{record}'\n") + $"exit {exit}\n";
 

@@ -28,7 +28,7 @@ public sealed class ShellTests : IDisposable
     public void EveryPageIsReachableFromTheNavigationListAndTheSelectionFollows()
     {
         var nav = new NavigationService();
-        var pages = Enum.GetValues<PageId>().ToDictionary(id => id, id => (PageViewModel)new TestPage(id));
+        var pages = Enum.GetValues<PageId>().ToDictionary(id => id, id => new TestPage(id));
         foreach (var (id, page) in pages) nav.Register(id, () => page);
         var shell = new ShellViewModel(nav, new ThemeService());
         Assert.Same(pages[PageId.Home], shell.CurrentPage);
