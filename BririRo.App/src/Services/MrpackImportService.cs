@@ -148,10 +148,10 @@ public sealed class MrpackImportService
             if (id.StartsWith("BririRo-Pack-", StringComparison.Ordinal)) continue;
             try
             {
-                var d = ModrinthService.DetectInstance(settings.GameDirectory, id, null);
+                var instance = ModrinthService.DetectInstance(settings.GameDirectory, id, null);
                 // The loader version is compared only when a loader is declared; for a vanilla
                 // pack a matching Minecraft version is enough.
-                if (d.MinecraftVersion == plan.Minecraft && d.Loader == plan.Loader && (plan.Loader is null || d.LoaderVersion == plan.LoaderVersion)) return id;
+                if (instance.MinecraftVersion == plan.Minecraft && instance.Loader == plan.Loader && (plan.Loader is null || instance.LoaderVersion == plan.LoaderVersion)) return id;
             }
             catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException) { }
         }
